@@ -1,0 +1,11 @@
+// Stands in for Fleck's LogLevel (stubs/Fleck replaces the Fleck websocket server library).
+namespace Fleck
+{
+    public enum LogLevel
+    {
+        Debug,
+        Info,
+        Warn,
+        Error
+    }
+}
