@@ -536,7 +536,7 @@ namespace Codec
         if (cardSource == StringTable.CachedText144())
           this.terminal.DisplayMessage(StringTable.CachedText40(), 3);
         else
-          this.terminal.A(true);
+          this.terminal.HardReset(true);
       }
       else if (readerType == StringTable.CachedText110())
       {
@@ -572,7 +572,7 @@ namespace Codec
         paymentData.CardReadType = StringTable.CachedText38();
         paymentData.ChipCardReaderStatus = StringTable.CachedText128();
         if (readerType == StringTable.CachedText46())
-          this.terminal.D();
+          this.terminal.ShowCardReadPrompts();
         // For chip input, the EMV transaction is started here and the record is returned without
         // track or account data.
         this.terminal.InitiateEmvTransaction(string.Empty, null);
@@ -583,14 +583,14 @@ namespace Codec
         Log.WriteInfoLog(StringTable.CachedText793());
         paymentData.CardReadType = StringTable.CachedText38();
         if (readerType == StringTable.CachedText46())
-          this.terminal.d();
+          this.terminal.ShowCardReadPromptsAlternate();
         return paymentData;
       }
       if (cardSource == StringTable.CachedText791())
       {
         Log.WriteInfoLog(StringTable.CachedText137());
         if (readerType == StringTable.CachedText46())
-          this.terminal.E();
+          this.terminal.ShowRebootPrompts();
       }
       // This replaces the object passed in. Only InvalidPaymentData carries over, so any other
       // field set earlier is lost. The chip and contactless branches above return early and keep
