@@ -1703,7 +1703,7 @@ namespace Automation
                 var targetWindowTitle = GetWindowText(_globallyTargetWindowHandle);
                 var activeWindowTitle = GetWindowText(_globallyActiveWindowHandle);
 
-                if (!NativeHandles.IsWindowOnCurrentDesktop(_globallyActiveWindowHandle))
+                if (!NativeHandles.IsOnCurrentDesktop(_globallyActiveWindowHandle))
                 {
                     Log.WriteInfoLog(StringTable.GetText203() + activeWindowTitle + StringTable.GetText204() +
                                      targetWindowTitle + StringTable.GetText205());
