@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.Common;
 using System.IO;
 using System.Reflection;
+using nj;
 
 namespace App.Data
 {

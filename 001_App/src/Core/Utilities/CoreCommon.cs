@@ -10,6 +10,11 @@ using nj;
 namespace Core.Utilities {
   public static class CoreCommon {
     /// <summary>
+    /// The JSON key of a message's command, as every message class names it.
+    /// </summary>
+    internal const string Com = "command";
+
+    /// <summary>
     /// Keeps at most the first two characters and appends a fixed suffix; for example "abcdef"
     /// keeps "ab". Null and empty input are returned as given.
     /// </summary>

@@ -1,4 +1,5 @@
 using App.Data;
+using nj;
 using System;
 using System.Xml.Serialization;
 
