@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Automation;
 using Common.InterProcessCommunicationClient;
 using Common.Log;
@@ -17,9 +19,21 @@ namespace DesktopInterface
     /// </summary>
     internal class DesktopInterfaceClient : InterProcessCommunicationClient
     {
+        /// <summary>
+        /// The base class sends only once Connect has seen the link up, and the service's startup
+        /// message can arrive a moment before that (even on the thread that is still starting the
+        /// link), so the answer waits for this on a thread of its own.
+        /// </summary>
+        private readonly ManualResetEventSlim _connected = new ManualResetEventSlim();
+
         public DesktopInterfaceClient(string wssAddress, string wsAddress, string coreCommunicationPort)
             : base(wssAddress, wsAddress, coreCommunicationPort)
         {
+        }
+
+        public void SetConnected()
+        {
+            _connected.Set();
         }
 
         protected override void ShutdownHandler()
@@ -41,7 +55,11 @@ namespace DesktopInterface
                 switch (reply.Command)
                 {
                     case InterProcessCommunicationMessages.StartupMessage.StartupCommand:
-                        SendMessage(new DesktopInterfaceMessages.RegistrationMessage());
+                        Task.Run(() =>
+                        {
+                            _connected.Wait();
+                            SendMessage(new DesktopInterfaceMessages.RegistrationMessage());
+                        });
                         return;
                     case InterProcessCommunicationMessages.ShutdownMessage.ShutdownCommand:
                         ShutdownHandler();

@@ -1,3 +1,4 @@
+using System;
 using System.Configuration;
 using System.Windows.Forms;
 using Common.Log;
@@ -12,15 +13,18 @@ namespace DesktopInterface
         /// in the service's settings. The program runs until the link to the service ends; a
         /// failed connection ends it at once.
         /// </summary>
-        [System.STAThread]
+        [STAThread]
         private static void Main()
         {
             var settings = ConfigurationManager.AppSettings;
             Log.CreateLog(settings["DesktopInterfaceLogName"]);
             var client = new DesktopInterfaceClient(settings["WssAddress"], settings["WsAddress"],
                 settings["InterProgramCommunicationsListeningPort"]);
-            if (client.Connect().GetAwaiter().GetResult())
-                Application.Run();
+            if (!client.Connect().GetAwaiter().GetResult())
+                return;
+
+            client.SetConnected();
+            Application.Run();
         }
     }
 }
