@@ -269,7 +269,7 @@ namespace App.Data {
         RejectChanges();
         // The session column stays null; only the serial number and connection string are stored.
         // A duplicate of either is logged and returns false.
-        Rows.Add(session.SerialNumber(), session.ConnectionString());
+        Rows.Add(session.SerialNumber, session.ConnectionString);
         AcceptChanges();
         return true;
       }
@@ -289,7 +289,7 @@ namespace App.Data {
       Gate().Wait();
       try {
         RejectChanges();
-        var dataRow = Rows.Find(session.SerialNumber());
+        var dataRow = Rows.Find(session.SerialNumber);
         if (dataRow != null) {
           Rows.Remove(dataRow);
         }

@@ -44,7 +44,7 @@ namespace Agent
 
     public abstract void SetSignatureRequest(bool requesting);
 
-    public abstract Q.ConfigSnapshot BuildTransactionData();
+    public abstract GatewayMessages.ConfigSnapshot BuildTransactionData();
 
     public abstract void Connect();
 
@@ -66,9 +66,9 @@ namespace Agent
 
     public abstract void ReportException(Exception ex);
 
-    public abstract Q.ConfigResponse ProcessChipApproval(Q.ConfigResponse response);
+    public abstract GatewayMessages.ConfigResponse ProcessChipApproval(GatewayMessages.ConfigResponse response);
 
-    public abstract Q.ConfigResponse ProcessMsrAuthorization(Q.ConfigResponse response);
+    public abstract GatewayMessages.ConfigResponse ProcessMsrAuthorization(GatewayMessages.ConfigResponse response);
 
     public abstract string PromptForSignature();
 

@@ -194,7 +194,7 @@ namespace Agent
         {
             Log.WriteInfoLog(Desig_Log.RestartingWebsocket);
             Stop();
-            StartOnPort(SettingsStore.GetSettings().CoreListeningPort);
+            StartServer(SettingsStore.GetSettings().CoreListeningPort);
         }
 
         private void HandleOpen(IWebSocketConnection connection)

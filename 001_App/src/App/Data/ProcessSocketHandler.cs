@@ -1,6 +1,6 @@
 using Agent;
 using Common.JsonMessage;
-using Core.Structures.InterProcessCommunicationMessages;
+using static Core.Structures.InterProcessCommunicationMessages;
 using Core.Utilities;
 using Core.Websocket.Structures;
 using Fleck;
@@ -20,14 +20,14 @@ namespace App.Data
 
         private readonly SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
 
-        readonly ConnectionManager connectionManager;
+        readonly ProcessTable connectionManager;
 
         public ProcessSocketHandler(string name, ListenerConfig server, CertificateDownloader device) : base(name, server, device)
         {
-            connectionManager = new ConnectionManager();
+            connectionManager = new ProcessTable();
         }
 
-        private ConnectionManager Connections => connectionManager;
+        private ProcessTable Connections => connectionManager;
 
         public void SetConnectionRouter(WebSocketService relatedPort)
         {
@@ -36,12 +36,12 @@ namespace App.Data
 
         public override bool ShouldReconnect()
         {
-            return ((IConnectionCount)Connections).A() > 0;
+            return ((IConnectionCount)Connections).RowCount() > 0;
         }
 
         public void BroadcastStatusToAll()
         {
-            foreach (var socket in Connections.A().Where(d => d.IsAvailable))
+            foreach (var socket in Connections.RowCount().Where(d => d.IsAvailable))
             {
                 var message = new ShutdownMessage();
                 SendJson(message, socket);
@@ -52,7 +52,7 @@ namespace App.Data
 
         public override void StartOnPort(int messagingPort)
         {
-            foreach (var socket in Connections.A(messagingPort).Where(d => d.IsAvailable))
+            foreach (var socket in Connections.FindConnectionsById(messagingPort).Where(d => d.IsAvailable))
             {
                 var message = new ShutdownMessage();
                 SendJson(message, socket);
@@ -65,13 +65,13 @@ namespace App.Data
         {
             try
             {
-                var socket = Connections.A(messagingPort, RelatedProcessType.DesktopInterface);
+                var socket = Connections.FindConnection(messagingPort, RelatedProcessType.DesktopInterface);
                 if (socket == null)
                 {
                     DesktopProcessController.StartDesktopInterface(messagingPort, SettingsStore.GetSettings().DesktopInterfaceFileName, SettingsStore.GetSettings().DesktopInterfaceProcessName, true);
 
                     Thread.Sleep(6000);
-                    socket = Connections.A(messagingPort, RelatedProcessType.DesktopInterface);
+                    socket = Connections.FindConnection(messagingPort, RelatedProcessType.DesktopInterface);
                 }
 
                 SendText(JsonConvert.SerializeObject(command), socket);
@@ -86,9 +86,9 @@ namespace App.Data
         {
             var messagingPort = ClientIdResolver.A(socket.ConnectionInfo.ClientPort);
 
-            if (!Connections.B(socket.ConnectionInfo.Id))
+            if (!Connections.ContainsProcess(socket.ConnectionInfo.Id))
             {
-                if (!Connections.A(socket, messagingPort, RelatedProcessType.Unknown))
+                if (!Connections.AddProcess(socket, messagingPort, RelatedProcessType.Unknown))
                 {
                     throw new Exception(
                         $"Cannot determine the type of socket that wishes to connect, assigned messaging port: {messagingPort}");
@@ -107,9 +107,9 @@ namespace App.Data
 
         protected override void OnConnectionClosed(IWebSocketConnection socket)
         {
-            var messagingPort = ((ConnectionIndex)Connections).A(socket.ConnectionInfo.Id);
-            var relatedProcessType = Connections.a(socket.ConnectionInfo.Id);
-            if (!Connections.A(socket.ConnectionInfo.Id))
+            var messagingPort = ((ConnectionTableBase)Connections).GetIdByGuid(socket.ConnectionInfo.Id);
+            var relatedProcessType = Connections.GetProcessType(socket.ConnectionInfo.Id);
+            if (!Connections.GetIdByGuid(socket.ConnectionInfo.Id))
             {
                 return;
             }
@@ -128,9 +128,9 @@ namespace App.Data
         {
             Common.Log.Log.LogException(exception, $"{nameof(ProcessSocketHandler)}");
 
-            var messagingPort = ((ConnectionIndex)Connections).A(socket.ConnectionInfo.Id);
-            var relatedProcessType = Connections.a(socket.ConnectionInfo.Id);
-            if (!Connections.A(socket.ConnectionInfo.Id))
+            var messagingPort = ((ConnectionTableBase)Connections).GetIdByGuid(socket.ConnectionInfo.Id);
+            var relatedProcessType = Connections.GetProcessType(socket.ConnectionInfo.Id);
+            if (!Connections.GetIdByGuid(socket.ConnectionInfo.Id))
             {
                 return;
             }
@@ -151,13 +151,13 @@ namespace App.Data
 
             DesktopProcessController.KillDesktopProcesses();
             Stop();
-            StartOnPort(SettingsStore.GetSettings().InterProgramCommunicationsListeningPort);
+            StartServer(SettingsStore.GetSettings().InterProgramCommunicationsListeningPort);
             DesktopProcessController.RelaunchDesktopInterfaces();
         }
 
         protected override void OnStop()
         {
-            foreach (var socket in Connections.A().Where(d => d.IsAvailable))
+            foreach (var socket in Connections.RowCount().Where(d => d.IsAvailable))
             {
                 var message = new ShutdownMessage();
                 SendJson(message, socket);
@@ -165,7 +165,7 @@ namespace App.Data
 
             Thread.Sleep(1000);
 
-            foreach (var socket in Connections.A().Where(d => d.IsAvailable))
+            foreach (var socket in Connections.RowCount().Where(d => d.IsAvailable))
             {
                 socket.Close();
             }
@@ -176,7 +176,7 @@ namespace App.Data
             try
             {
                 Common.Log.Log.WriteInfoLog($"{nameof(ProcessSocketHandler)} - Received message, id: {message.Connection.ConnectionInfo.Id} command: {message.Command}, " +
-                                            $"relatedProcess: {Connections.a(message.Connection.ConnectionInfo.Id)}, socket messaging port: {((ConnectionIndex)Connections).A(message.Connection.ConnectionInfo.Id)}");
+                                            $"relatedProcess: {Connections.GetProcessType(message.Connection.ConnectionInfo.Id)}, socket messaging port: {((ConnectionTableBase)Connections).GetIdByGuid(message.Connection.ConnectionInfo.Id)}");
 
                 switch (Connections.a(message.Connection.ConnectionInfo.Id))
                 {
@@ -222,10 +222,10 @@ namespace App.Data
                     processTypeString = nameof(RelatedProcessType.Unknown);
                 }
 
-                Connections.A(message.Connection.ConnectionInfo.Id, processType);
+                Connections.SetProcessType(message.Connection.ConnectionInfo.Id, processType);
 
                 Common.Log.Log.WriteInfoLog($"{nameof(ProcessSocketHandler)} - Received {nameof(WebSocketMessageCommand.CloseSocket)} message, id: {message.Connection.ConnectionInfo.Id} " +
-                                            $"socketType: {processTypeString} socket associated messaging port: {((ConnectionIndex)Connections).A(message.Connection.ConnectionInfo.Id)}");
+                                            $"socketType: {processTypeString} socket associated messaging port: {((ConnectionTableBase)Connections).GetIdByGuid(message.Connection.ConnectionInfo.Id)}");
             }
             catch (Exception e)
             {
@@ -258,7 +258,7 @@ namespace App.Data
 
         private void RestartProcessIfNeeded(int messagingPort, RelatedProcessType allowedProcess)
         {
-            if (!ClientIdResolver.a().Contains(messagingPort) || base.GetContext().a() || base.GetContext().A(messagingPort))
+            if (!ClientIdResolver.a().Contains(messagingPort) || base.GetContext().IsStopping || base.GetContext().IsSessionLocked(messagingPort))
             {
                 return;
             }
@@ -318,7 +318,7 @@ namespace App.Data
 
         private void ForwardToMessagingPort(string message, Guid socketId, bool sendToAssociatedPosTerminalManagementDaemonOnly = false)
         {
-            var messagingPort = ((ConnectionIndex)Connections).A(socketId);
+            var messagingPort = ((ConnectionTableBase)Connections).GetIdByGuid(socketId);
             if (messagingPort < 0)
             {
                 return;

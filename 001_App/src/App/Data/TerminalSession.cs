@@ -169,42 +169,42 @@ namespace App.Data
     /// must not be null, because its slots are read directly. The non-digit pattern is applied to
     /// Slot3 again, so the number is digits only even if it was set elsewhere.
     /// </summary>
-    public override Agent.Q.ConfigSnapshot BuildTransactionData()
+    public override Agent.GatewayMessages.ConfigSnapshot BuildTransactionData()
     {
-      return new Agent.Q.ConfigSnapshot()
+      return new Agent.GatewayMessages.ConfigSnapshot()
       {
         CardReadType = this.terminal.CardReadType,
         EntryMode = this.terminal.EntryMode,
-        Card = new Agent.Q.CardInformation()
+        ProcessingData = new Agent.GatewayMessages.CardInformation()
         {
-          CardholderName = this.Transaction.Slot1,
-          CardBrand = PaymentListener.GetCardBrand(this.Transaction.Slot3),
-          CardLabel = string.IsNullOrEmpty(this.Transaction.Slot2) ? PaymentListener.GetCardBrand(this.Transaction.Slot3) : this.Transaction.Slot2,
-          Expiration = this.Transaction.Slot6,
-          FirstName = this.terminal.CardFirstName,
-          LastName = this.terminal.CardLastName,
-          CardNumber = Regex.Replace(this.Transaction.Slot3, ResourceStrings.NonDigitPattern(), string.Empty),
-          PaymentMethod = this.PaymentMethod,
-          Signature = string.Empty
+          Aid = this.Transaction.Slot1(),
+          CardBrand = PaymentListener.GetCardBrand(this.Transaction.Slot3()),
+          ApplicationLabel = string.IsNullOrEmpty(this.Transaction.Slot2()) ? PaymentListener.GetCardBrand(this.Transaction.Slot3()) : this.Transaction.Slot2(),
+          CardExpiration = this.Transaction.Slot6(),
+          CardFirstName = this.terminal.CardFirstName,
+          CardLastName = this.terminal.CardLastName,
+          CardNumber = Regex.Replace(this.Transaction.Slot3(), ResourceStrings.NonDigitPattern(), string.Empty),
+          ProcessingEntryMode = this.PaymentMethod,
+          SignatureBase64 = string.Empty
         },
-        Details = new Agent.Q.ConfigDetails()
+        TransactionResponseData = new Agent.GatewayMessages.ConfigDetails()
         {
-          TransactionId = 0L,
-          ResultCode = 0L,
-          ResultMessage = string.Empty,
-          TipAmount = ResourceStrings.ZeroAmount(),
-          Status = ResourceStrings.PendingStatus(),
-          ProcessorStatus = ResourceStrings.PendingStatus(),
+          GatewayResult = 0L,
+          ResponseCode = 0L,
+          GatewayMessage = string.Empty,
+          RemainingAmount = ResourceStrings.ZeroAmount(),
+          InternalMessage = ResourceStrings.PendingStatus(),
+          TransactionCode = ResourceStrings.PendingStatus(),
           AuthorizationCode = string.Empty,
-          ReferenceNumber = string.Empty,
-          Amount = this.terminal.Amount,
-          DeclineReason = string.Empty,
-          TotalAmount = this.terminal.Amount,
-          ResponseStatus = ResourceStrings.PendingStatus(),
-          BatchNumber = string.Empty,
-          Timestamp = DateTime.Now.ToString(System.Globalization.CultureInfo.InvariantCulture),
-          InvoiceNumber = string.Empty,
-          DebitAccountType = string.Empty
+          NetworkMerchantId = string.Empty,
+          AuthorizedAmount = this.terminal.Amount,
+          ResponseDescription = string.Empty,
+          OriginalAmount = this.terminal.Amount,
+          CardClass = ResourceStrings.PendingStatus(),
+          NetworkTerminalId = string.Empty,
+          TransactionDate = DateTime.Now.ToString(System.Globalization.CultureInfo.InvariantCulture),
+          ReceiptTagData = string.Empty,
+          VaultResponse = string.Empty
         }
       };
     }
@@ -309,7 +309,7 @@ namespace App.Data
     /// is a decline. The swipe or chip path is chosen from the card type in Slot11. Any other card
     /// type skips both branches and returns the response with the current SignatureData.
     /// </summary>
-    public override Agent.Q.ConfigResponse ProcessChipApproval(Agent.Q.ConfigResponse response)
+    public override Agent.GatewayMessages.ConfigResponse ProcessChipApproval(Agent.GatewayMessages.ConfigResponse response)
     {
       if (this.Transaction == null)
       {
@@ -318,23 +318,23 @@ namespace App.Data
         this.Listener.ReportError(new Exception(this.ErrorMessage), ResourceStrings.ChipApprovalContext());
         return null;
       }
-      string cardType = this.Transaction.Slot11;
+      string cardType = this.Transaction.Slot11();
       if (cardType == ResourceStrings.CardTypeSwiped() || cardType == ResourceStrings.CardTypeSwipedAlt())
       {
-        if (response.Details.ResultCode == 0L || response.Details.ResultCode == 1L)
+        if (response.TransactionResponseData.ResponseCode == 0L || response.TransactionResponseData.ResponseCode == 1L)
         {
-          bool isDebitCard = !string.IsNullOrEmpty(response.Details.DebitAccountType);
+          bool isDebitCard = !string.IsNullOrEmpty(response.TransactionResponseData.VaultResponse);
           // SignatureData may come back null, empty or filled. A null value leads to plain
           // approved status. The debit status needs a signature, a Slot9 that differs from the
           // no-signature value, and a debit account type.
-          this.SignatureData = this.terminal.CaptureSignatureAndShowApproved(this.Transaction.Slot9, isDebitCard);
+          this.SignatureData = this.terminal.CaptureSignatureAndShowApproved(this.Transaction.Slot9(), isDebitCard);
           if (this.SignatureData == null)
             this.StatusText = ResourceStrings.StatusApproved();
-          else if (this.SignatureData.Length > 0 && this.Transaction.Slot9 == ResourceStrings.NoSignatureRequired())
+          else if (this.SignatureData.Length > 0 && this.Transaction.Slot9() == ResourceStrings.NoSignatureRequired())
             this.StatusText = ResourceStrings.StatusApprovedNoSignature();
-          else if (this.SignatureData.Length > 0 && this.Transaction.Slot9 != ResourceStrings.NoSignatureRequired() & isDebitCard)
+          else if (this.SignatureData.Length > 0 && this.Transaction.Slot9() != ResourceStrings.NoSignatureRequired() & isDebitCard)
           {
-            response.IsDebit = true;
+            response.SignatureOnlyForVault = true;
             this.StatusText = ResourceStrings.StatusDebitApproved();
           }
           else
@@ -349,14 +349,14 @@ namespace App.Data
       }
       else if (cardType == ResourceStrings.CardTypeChip() || cardType == ResourceStrings.CardTypeChipAlt())
       {
-        if (response.Details.ResultCode == 0L || response.Details.ResultCode == 1L)
+        if (response.TransactionResponseData.ResponseCode == 0L || response.TransactionResponseData.ResponseCode == 1L)
         {
           // The chip must receive the approval before any signature is captured.
-          this.terminal.SendEmvAuthApproved(this.Transaction.Slot10);
-          bool isDebitCard = !string.IsNullOrEmpty(response.Details.DebitAccountType);
+          this.terminal.SendEmvAuthApproved(this.Transaction.Slot10());
+          bool isDebitCard = !string.IsNullOrEmpty(response.TransactionResponseData.VaultResponse);
           if (this.TerminalApplicationName == ResourceStrings.TerminalAppName())
           {
-            this.SignatureData = this.terminal.CaptureSignatureAndShowApproved(this.Transaction.Slot9, isDebitCard);
+            this.SignatureData = this.terminal.CaptureSignatureAndShowApproved(this.Transaction.Slot9(), isDebitCard);
           }
           else
           {
@@ -369,11 +369,11 @@ namespace App.Data
           }
           if (this.SignatureData == null)
             this.StatusText = ResourceStrings.StatusApproved();
-          else if (this.SignatureData.Length > 0 && this.Transaction.Slot9 == ResourceStrings.NoSignatureRequired())
+          else if (this.SignatureData.Length > 0 && this.Transaction.Slot9() == ResourceStrings.NoSignatureRequired())
             this.StatusText = ResourceStrings.StatusApprovedNoSignature();
-          else if (this.SignatureData.Length > 0 && this.Transaction.Slot9 != ResourceStrings.NoSignatureRequired() & isDebitCard)
+          else if (this.SignatureData.Length > 0 && this.Transaction.Slot9() != ResourceStrings.NoSignatureRequired() & isDebitCard)
           {
-            response.IsDebit = true;
+            response.SignatureOnlyForVault = true;
             this.StatusText = ResourceStrings.StatusDebitApproved();
           }
           else
@@ -385,10 +385,10 @@ namespace App.Data
           this.SignatureData = string.Empty;
           // The chip decline leaves StatusText unchanged, unlike the swipe decline, which sets
           // StatusDeclined.
-          this.terminal.SendEmvAuthDeclined(this.Transaction.Slot10);
+          this.terminal.SendEmvAuthDeclined(this.Transaction.Slot10());
         }
       }
-      response.Card.Signature = this.SignatureData;
+      response.ProcessingData.SignatureBase64 = this.SignatureData;
       return response;
     }
 
@@ -396,7 +396,7 @@ namespace App.Data
     /// Swiped (MSR) result. On approval the terminal returns the signature. An empty signature is
     /// still an approval, but it is given a missing-signature status.
     /// </summary>
-    public override Agent.Q.ConfigResponse ProcessMsrAuthorization(Agent.Q.ConfigResponse response)
+    public override Agent.GatewayMessages.ConfigResponse ProcessMsrAuthorization(Agent.GatewayMessages.ConfigResponse response)
     {
       if (this.Transaction == null)
       {
@@ -405,7 +405,7 @@ namespace App.Data
         this.Listener.ReportError(new Exception(this.ErrorMessage), ResourceStrings.MsrApprovalContext());
         return null;
       }
-      if (response.Details.ResultCode == 0L || response.Details.ResultCode == 1L)
+      if (response.TransactionResponseData.ResponseCode == 0L || response.TransactionResponseData.ResponseCode == 1L)
       {
         this.SignatureData = this.terminal.SendMsrAuthApproved();
         if (!string.IsNullOrEmpty(this.SignatureData))
@@ -423,7 +423,7 @@ namespace App.Data
         this.terminal.SendMsrAuthDeclined();
         this.StatusText = ResourceStrings.StatusMsrDeclined();
       }
-      response.Card.Signature = this.SignatureData;
+      response.ProcessingData.SignatureBase64 = this.SignatureData;
       return response;
     }
 
@@ -538,41 +538,41 @@ namespace App.Data
         paymentMethod = ResourceStrings.PaymentMethodFallback();
         cardType = ResourceStrings.SwipedEntryMode();
       }
-      Agent.Q.DeclinedTransactionMessage notCompletedMessage = new Agent.Q.DeclinedTransactionMessage()
+      Agent.GatewayMessages.DeclinedTransactionMessage notCompletedMessage = new Agent.GatewayMessages.DeclinedTransactionMessage()
       {
         CardReadType = this.terminal.CardReadType,
         EntryMode = string.IsNullOrEmpty(this.terminal.EntryMode) ? cardType : this.terminal.EntryMode,
-        Card = new Agent.Q.CardInformation()
+        ProcessingData = new Agent.GatewayMessages.CardInformation()
         {
-          CardholderName = cardholderName,
+          Aid = cardholderName,
           CardBrand = PaymentListener.GetCardBrand(cardNumber),
-          CardLabel = string.IsNullOrEmpty(cardAlias) ? PaymentListener.GetCardBrand(cardNumber) : cardAlias,
-          Expiration = expiration,
-          FirstName = this.terminal.CardFirstName,
-          LastName = this.terminal.CardLastName,
+          ApplicationLabel = string.IsNullOrEmpty(cardAlias) ? PaymentListener.GetCardBrand(cardNumber) : cardAlias,
+          CardExpiration = expiration,
+          CardFirstName = this.terminal.CardFirstName,
+          CardLastName = this.terminal.CardLastName,
           CardNumber = Regex.Replace(cardNumber, ResourceStrings.NonDigitPattern(), string.Empty),
-          PaymentMethod = paymentMethod,
-          Signature = string.Empty,
-          Token = string.Empty
+          ProcessingEntryMode = paymentMethod,
+          SignatureBase64 = string.Empty,
+          ApplicationCryptogram = string.Empty
         },
-        Details = new Agent.Q.ConfigDetails()
+        TransactionResponseData = new Agent.GatewayMessages.ConfigDetails()
         {
-          TransactionId = 0L,
-          ResultCode = 0L,
-          ResultMessage = string.Empty,
-          TipAmount = ResourceStrings.ZeroAmount(),
-          Status = ResourceStrings.DeclinedStatus(),
-          ProcessorStatus = ResourceStrings.DeclinedStatus(),
+          GatewayResult = 0L,
+          ResponseCode = 0L,
+          GatewayMessage = string.Empty,
+          RemainingAmount = ResourceStrings.ZeroAmount(),
+          InternalMessage = ResourceStrings.DeclinedStatus(),
+          TransactionCode = ResourceStrings.DeclinedStatus(),
           AuthorizationCode = string.Empty,
-          ReferenceNumber = string.Empty,
-          Amount = ResourceStrings.ZeroAmount(),
-          DeclineReason = declineReason,
-          TotalAmount = ResourceStrings.ZeroAmount(),
-          ResponseStatus = ResourceStrings.DeclinedStatus(),
-          BatchNumber = string.Empty,
-          Timestamp = DateTime.Now.ToString(System.Globalization.CultureInfo.InvariantCulture),
-          InvoiceNumber = string.Empty,
-          DebitAccountType = string.Empty
+          NetworkMerchantId = string.Empty,
+          AuthorizedAmount = ResourceStrings.ZeroAmount(),
+          ResponseDescription = declineReason,
+          OriginalAmount = ResourceStrings.ZeroAmount(),
+          CardClass = ResourceStrings.DeclinedStatus(),
+          NetworkTerminalId = string.Empty,
+          TransactionDate = DateTime.Now.ToString(System.Globalization.CultureInfo.InvariantCulture),
+          ReceiptTagData = string.Empty,
+          VaultResponse = string.Empty
         }
       };
       this.terminal.DeclinedMessageAndBeep();
@@ -645,14 +645,14 @@ namespace App.Data
       // short expiry, no part-filled record is left behind.
       this.Transaction = null;
       TextStore cardData = new TextStore();
-      cardData.Slot1 = slot1;
-      cardData.Slot2 = slot2;
-      cardData.Slot4 = slot4;
-      cardData.Slot5 = slot5;
-      cardData.Slot3 = Regex.Replace(cardNumber, ResourceStrings.NonDigitPattern(), string.Empty);
-      cardData.Slot6 = expiration.Substring(2, 2) + expiration.Substring(0, 2);
+      cardData.Slot1(slot1);
+      cardData.Slot2(slot2);
+      cardData.Slot4(slot4);
+      cardData.Slot5(slot5);
+      cardData.Slot3(Regex.Replace(cardNumber, ResourceStrings.NonDigitPattern(), string.Empty));
+      cardData.Slot6(expiration.Substring(2, 2) + expiration.Substring(0, 2));
       this.Transaction = cardData;
-      string merchantAlias = string.IsNullOrWhiteSpace(this.Transaction.Slot2) ? PaymentListener.GetCardBrand(this.Transaction.Slot3) : this.Transaction.Slot2;
+      string merchantAlias = string.IsNullOrWhiteSpace(this.Transaction.Slot2()) ? PaymentListener.GetCardBrand(this.Transaction.Slot3()) : this.Transaction.Slot2();
       this.terminal.UpdateFormText(ResourceStrings.CardLabelField(), merchantAlias);
       this.terminal.PrimeTerminalAmount();
     }
@@ -705,11 +705,11 @@ namespace App.Data
         this.PaymentMethod = ResourceStrings.PaymentMethodChip();
       else if (cardType == ResourceStrings.CardTypeFallback())
         this.PaymentMethod = ResourceStrings.PaymentMethodFallback();
-      this.Transaction.Slot7 = slot7;
-      this.Transaction.Slot8 = slot8;
-      this.Transaction.Slot9 = slot9;
-      this.Transaction.Slot10 = slot10;
-      this.Transaction.Slot11 = cardType;
+      this.Transaction.Slot7(slot7);
+      this.Transaction.Slot8(slot8);
+      this.Transaction.Slot9(slot9);
+      this.Transaction.Slot10(slot10);
+      this.Transaction.Slot11(cardType);
       return true;
     }
 
@@ -789,15 +789,15 @@ namespace App.Data
             this.PaymentMethod = ResourceStrings.PaymentMethodContactless();
             break;
         }
-        this.Transaction.Slot4 = slot4;
-        this.Transaction.Slot5 = slot5;
-        this.Transaction.Slot3 = Regex.Replace(cardNumber, ResourceStrings.NonDigitPattern(), string.Empty);
-        this.Transaction.Slot6 = expiration.Substring(2, 2) + expiration.Substring(0, 2);
-        this.Transaction.Slot7 = slot7;
-        this.Transaction.Slot8 = slot8;
-        this.Transaction.Slot12 = cardTypeCode;
-        this.Transaction.Slot13 = slot13;
-        this.Transaction.Slot14 = slot14;
+        this.Transaction.Slot4(slot4);
+        this.Transaction.Slot5(slot5);
+        this.Transaction.Slot3(Regex.Replace(cardNumber, ResourceStrings.NonDigitPattern(), string.Empty));
+        this.Transaction.Slot6(expiration.Substring(2, 2) + expiration.Substring(0, 2));
+        this.Transaction.Slot7(slot7);
+        this.Transaction.Slot8(slot8);
+        this.Transaction.Slot12(cardTypeCode);
+        this.Transaction.Slot13(slot13);
+        this.Transaction.Slot14(slot14);
         this.StatusText = ResourceStrings.StatusAwaitingMsrAuthorization();
         this.Listener.RequestAuthorization();
       }

@@ -1,12 +1,12 @@
 using Agent;
-using Agent.DiagnosticMessages;
-using Agent.Messages;
-using Agent.Q;
-using Agent.SignatureMessages;
+using static Agent.DiagnosticMessages;
+using static Agent.Messages;
+using static Agent.GatewayMessages;
+using static Agent.SignatureMessages;
 using Common.JsonMessage;
 using Common.Log;
-using Core.Structures.InterfaceMessages;
-using Core.Structures.StartupMessages;
+using static Core.Structures.InterfaceMessages;
+using static Core.Structures.StartupMessages;
 using Core.Utilities;
 using Core.Websocket.Structures;
 using Fleck;
@@ -28,14 +28,14 @@ namespace App.Data
         private readonly PaymentListener paymentListener;
         private readonly ProcessSocketHandler processHandler;
         private readonly SemaphoreSlim messageLock = new SemaphoreSlim(1, 1);
-        private readonly ConnectionStore connectionStore;
+        private readonly ConnectionTable connectionStore;
 
         public WebSocketService(string name, ListenerConfig config, PaymentListener listener, CertificateDownloader certificateDownloader, ProcessSocketHandler handler)
           : base(name, config, certificateDownloader)
         {
             this.processHandler = handler;
             this.ProcessHandler().SetConnectionRouter(this);
-            this.connectionStore = new ConnectionStore();
+            this.connectionStore = new ConnectionTable();
             this.closedSessionIds = new List<string>();
             this.paymentListener = listener;
             this.paymentListener.A(this);
@@ -43,17 +43,17 @@ namespace App.Data
 
         private List<string> ClosedSessionIds() => this.closedSessionIds;
 
-        private ConnectionStore Connections() => this.connectionStore;
+        private ConnectionTable Connections() => this.connectionStore;
 
         private ProcessSocketHandler ProcessHandler() => this.processHandler;
 
-        public IWebSocketConnection GetConnection(Guid id) => this.Connections().b(id);
+        public IWebSocketConnection GetConnection(Guid id) => this.Connections().FindByKey(id);
 
-        public bool HasConnection(int port) => this.Connections().B(port);
+        public bool HasConnection(int port) => this.Connections().IdExists(port);
 
         public override bool ShouldReconnect()
         {
-            return ((IConnectionCount)this.Connections()).A() > 0;
+            return ((IConnectionCount)this.Connections()).RowCount() > 0;
         }
 
         public void SendMessageToClient(string message, int port, bool sendToAll = false)
@@ -62,7 +62,7 @@ namespace App.Data
             {
                 if (sendToAll)
                 {
-                    foreach (IWebSocketConnection connection in this.Connections().a(port))
+                    foreach (IWebSocketConnection connection in this.Connections().FindAllById(port))
                     {
                         if (connection != null)
                             this.SendText(message, connection);
@@ -72,7 +72,7 @@ namespace App.Data
                 }
                 else
                 {
-                    IWebSocketConnection connection = this.Connections().A(port);
+                    IWebSocketConnection connection = this.Connections().FindById(port);
                     if (connection != null)
                         this.SendText(message, connection);
                     else
@@ -97,7 +97,7 @@ namespace App.Data
                     {
                         int peer = ClientIdResolver.A();
                         if (peer > 0)
-                            current = this.Connections().A(peer);
+                            current = this.Connections().FindById(peer);
                         else
                             throw new Exception("No terminal webSocketConnection found.");
                     }
@@ -133,7 +133,7 @@ namespace App.Data
             {
                 int port = ClientIdResolver.A();
                 if (port > 0)
-                    webSocketConnection = this.Connections().A(port);
+                    webSocketConnection = this.Connections().FindById(port);
                 else
                     throw new Exception("No terminal webSocketConnection found.");
             }
@@ -155,7 +155,7 @@ namespace App.Data
                 InnerException = exception.InnerException?.Message,
                 StackTrace = exception.StackTrace
             };
-            foreach (IWebSocketConnection webSocketConnection in this.Connections().A())
+            foreach (IWebSocketConnection webSocketConnection in this.Connections().RowCount())
                 this.SendJsonMessage(message, webSocketConnection);
         }
 
@@ -163,7 +163,7 @@ namespace App.Data
 
         public override void StartOnPort(int port)
         {
-            foreach (IWebSocketConnection webSocketConnection in this.Connections().a(port).Where(n => n.IsAvailable))
+            foreach (IWebSocketConnection webSocketConnection in this.Connections().FindAllById(port).Where(n => n.IsAvailable))
             {
                 webSocketConnection.Close();
             }
@@ -171,7 +171,7 @@ namespace App.Data
 
         protected override void OnStop()
         {
-            foreach (IWebSocketConnection webSocketConnection in this.Connections().A().Where(n => n.IsAvailable))
+            foreach (IWebSocketConnection webSocketConnection in this.Connections().RowCount().Where(n => n.IsAvailable))
             {
                 webSocketConnection.Close();
             }
@@ -180,12 +180,12 @@ namespace App.Data
         protected override void OnConnectionClosed(IWebSocketConnection webSocketConnection)
         {
             Log.WriteInfoLog("WebSocketServer_OnClose (Guid): " + webSocketConnection.ConnectionInfo.Id.ToString());
-            int port = ((ConnectionIndex)this.Connections()).A(webSocketConnection.ConnectionInfo.Id);
-            string str = this.Connections().a(webSocketConnection.ConnectionInfo.Id);
+            int port = ((ConnectionTableBase)this.Connections()).GetIdByGuid(webSocketConnection.ConnectionInfo.Id);
+            string str = this.Connections().GetName(webSocketConnection.ConnectionInfo.Id);
             this.ClosedSessionIds().Add(str);
-            this.Connections().A(webSocketConnection.ConnectionInfo.Id);
+            this.Connections().GetIdByGuid(webSocketConnection.ConnectionInfo.Id);
             webSocketConnection.Close();
-            if (this.Connections().A(port) != null)
+            if (this.Connections().FindById(port) != null)
                 return;
             Task.Run(() => this.CloseSessionIfUnused(port));
         }
@@ -193,14 +193,14 @@ namespace App.Data
         protected override void OnConnectionOpened(IWebSocketConnection webSocketConnection)
         {
             int port = ClientIdResolver.A(webSocketConnection.ConnectionInfo.ClientPort);
-            if (this.GetContext().A().Contains(port))
+            if (this.GetContext().LockedSessionIds.Contains(port))
             {
                 Log.WriteInfoLog(string.Format("Request has arrived before firewall rules have been executed. Client port {0} rejected.", port));
                 webSocketConnection.Close();
             }
             else
             {
-                if (!this.Connections().C(webSocketConnection.ConnectionInfo.Id) && !this.Connections().A(webSocketConnection, port, false))
+                if (!this.Connections().ContainsGuid(webSocketConnection.ConnectionInfo.Id) && !this.Connections().AddConnection(webSocketConnection, port, false))
                     throw new Exception(string.Format("[{0}] 1234567 A connection to the terminal webSocketConnection already exists.", port));
                 string str = webSocketConnection.ConnectionInfo.Headers.Aggregate(string.Empty, (current, header) => current + "Key: " + header.Key + " Value: " + header.Value + ";");
                 Log.WriteInfoLog("WebSocketServer_OnOpen: " + string.Format("ConnectionId: {0}", webSocketConnection.ConnectionInfo.Id) + string.Format(" Path: {0}", webSocketConnection.ConnectionInfo.Path) + string.Format(" ClientIpAddress: {0}", webSocketConnection.ConnectionInfo.ClientIpAddress) + string.Format(" ClientPort: {0}", webSocketConnection.ConnectionInfo.ClientPort) + string.Format(" Headers: {0}", str));
@@ -220,13 +220,13 @@ namespace App.Data
                         Thread.Sleep(100);
                         ++attempts;
                     }
-                    while (!this.Connections().C(webSocketMessage.Connection.ConnectionInfo.Id) && attempts < 50);
+                    while (!this.Connections().ContainsGuid(webSocketMessage.Connection.ConnectionInfo.Id) && attempts < 50);
                 }
                 finally
                 {
                     this.messageLock.Release();
                 }
-                Log.WriteInfoLog(string.Format("[{0}]", webSocketMessage.Connection.ConnectionInfo.Id) + string.Format(" Message received: [Port: {0}]", ((ConnectionIndex)this.Connections()).A(webSocketMessage.Connection.ConnectionInfo.Id)) + " Command: [" + webSocketMessage.Command + "]");
+                Log.WriteInfoLog(string.Format("[{0}]", webSocketMessage.Connection.ConnectionInfo.Id) + string.Format(" Message received: [Port: {0}]", ((ConnectionTableBase)this.Connections()).GetIdByGuid(webSocketMessage.Connection.ConnectionInfo.Id)) + " Command: [" + webSocketMessage.Command + "]");
                 switch (webSocketMessage.Command)
                 {
                     case "startup":
@@ -311,28 +311,28 @@ namespace App.Data
         {
             return new ConfigResponse()
             {
-                Ql = request.QC,
-                Qn = new CardInformation(),
-                QO = new ConfigDetails()
+                CardReadType = request.CardReadType,
+                ProcessingData = new CardInformation(),
+                TransactionResponseData = new ConfigDetails()
                 {
-                    Qt = request.Qc,
-                    QU = request.QD,
-                    Qu = request.Qd,
-                    QV = request.QE,
-                    Qv = request.Qe,
-                    QW = request.QF,
-                    Qw = request.Qf,
-                    QX = request.QG,
-                    Qx = request.Qg,
-                    QY = request.QH,
-                    Qy = request.Qh,
-                    QZ = request.QI,
-                    Qz = request.Qi,
-                    qA = request.QJ,
-                    qb = request.Qk,
-                    qC = request.QL,
-                    qa = request.Qj,
-                    qB = request.QK
+                    ResponseCode = request.ResponseCode,
+                    ResponseDescription = request.ResponseDescription,
+                    AuthorizationCode = request.AuthorizationCode,
+                    GatewayResult = request.GatewayResult,
+                    AuthorizedAmount = request.AuthorizedAmount,
+                    OriginalAmount = request.OriginalAmount,
+                    RemainingAmount = request.RemainingAmount,
+                    GatewayMessage = request.GatewayMessage,
+                    InternalMessage = request.InternalMessage,
+                    TransactionDate = request.TransactionDate,
+                    ReceiptTagData = request.ReceiptTagData,
+                    NetworkMerchantId = request.NetworkMerchantId,
+                    NetworkTerminalId = request.NetworkTerminalId,
+                    TransactionCode = request.TransactionCode,
+                    CustomFields = request.CustomFields,
+                    VaultResponse = request.VaultResponse,
+                    IsoCurrencyCode = request.IsoCurrencyCode,
+                    CardClass = request.CardClass
                 }
             };
         }
@@ -402,7 +402,7 @@ namespace App.Data
 
         private void CloseSession(WebSocketMessage webSocketMessage)
         {
-            int port = ((ConnectionIndex)this.Connections()).A(webSocketMessage.Connection.ConnectionInfo.Id);
+            int port = ((ConnectionTableBase)this.Connections()).GetIdByGuid(webSocketMessage.Connection.ConnectionInfo.Id);
             try
             {
                 this.paymentListener.h();
@@ -410,21 +410,21 @@ namespace App.Data
             catch (Exception ex)
             {
                 Log.LogException(ex, "Failed to close POS session.");
-                foreach (IWebSocketConnection webSocketConnection in this.Connections().a(port))
+                foreach (IWebSocketConnection webSocketConnection in this.Connections().FindAllById(port))
                     this.SendError("disconnect", ex.Message, "Terminal disconnect command was sent, but POS session could not be closed.", webSocketConnection);
             }
         }
 
         private void EnableDebug(WebSocketMessage webSocketMessage)
         {
-            int port = ((ConnectionIndex)this.Connections()).A(webSocketMessage.Connection.ConnectionInfo.Id);
+            int port = ((ConnectionTableBase)this.Connections()).GetIdByGuid(webSocketMessage.Connection.ConnectionInfo.Id);
             try
             {
                 AgentOnlineMessage onlineMessage = JsonConvert.DeserializeObject<AgentOnlineMessage>(webSocketMessage.Data);
                 if (onlineMessage == null)
                     throw new Exception("Command not valid or empty data.");
                 this.paymentListener.B(onlineMessage.AllowRetry);
-                foreach (IWebSocketConnection webSocketConnection in this.Connections().a(port))
+                foreach (IWebSocketConnection webSocketConnection in this.Connections().FindAllById(port))
                 {
                     this.SendJsonMessage(new TerminalOnlineMessage()
                     {
@@ -439,37 +439,37 @@ namespace App.Data
             catch (Exception ex)
             {
                 Log.LogException(ex, "Failed to enable debug data.");
-                foreach (IWebSocketConnection webSocketConnection in this.Connections().a(port))
+                foreach (IWebSocketConnection webSocketConnection in this.Connections().FindAllById(port))
                     this.SendError("enableDebug", ex.Message, "Debug data could not be enabled.", webSocketConnection);
             }
         }
 
         private void SendTerminalLogs(WebSocketMessage webSocketMessage)
         {
-            int port = ((ConnectionIndex)this.Connections()).A(webSocketMessage.Connection.ConnectionInfo.Id);
+            int port = ((ConnectionTableBase)this.Connections()).GetIdByGuid(webSocketMessage.Connection.ConnectionInfo.Id);
             try
             {
                 this.paymentListener.H();
-                foreach (IWebSocketConnection webSocketConnection in this.Connections().a(port))
+                foreach (IWebSocketConnection webSocketConnection in this.Connections().FindAllById(port))
                     this.SendNotification("logs", "Terminal logs were sent successfully.", this.paymentListener.A() + " Logs were stored in the path set in the terminal webSocketConnection.", webSocketConnection);
             }
             catch (Exception ex)
             {
                 Log.LogException(ex, "Failed to send terminal logs.");
-                foreach (IWebSocketConnection webSocketConnection in this.Connections().a(port))
+                foreach (IWebSocketConnection webSocketConnection in this.Connections().FindAllById(port))
                     this.SendError("logs", ex.Message, "Terminal logs could not be sent.", webSocketConnection);
             }
         }
 
         private void RestartComputer(WebSocketMessage webSocketMessage)
         {
-            int port = ((ConnectionIndex)this.Connections()).A(webSocketMessage.Connection.ConnectionInfo.Id);
+            int port = ((ConnectionTableBase)this.Connections()).GetIdByGuid(webSocketMessage.Connection.ConnectionInfo.Id);
             try
             {
                 if (this.paymentListener.e())
                 {
                     this.paymentListener.h();
-                    foreach (IWebSocketConnection webSocketConnection in this.Connections().a(port))
+                    foreach (IWebSocketConnection webSocketConnection in this.Connections().FindAllById(port))
                     {
                         string data = this.paymentListener.A() + " Computer restart has been initiated.";
                         this.SendNotification("restartComputer", "The terminal webSocketConnection has been restarted.", data, webSocketConnection);
@@ -477,21 +477,21 @@ namespace App.Data
                 }
                 else
                 {
-                    foreach (IWebSocketConnection webSocketConnection in this.Connections().a(port))
+                    foreach (IWebSocketConnection webSocketConnection in this.Connections().FindAllById(port))
                         this.SendNotification("restartComputer", "Restart command was sent, but the agent is not logged in", "Please log in to restart computer.", webSocketConnection);
                 }
             }
             catch (Exception ex)
             {
                 Log.LogException(ex, "Failed to restart the computer.");
-                foreach (IWebSocketConnection webSocketConnection in this.Connections().a(port))
+                foreach (IWebSocketConnection webSocketConnection in this.Connections().FindAllById(port))
                     this.SendError("restartComputer", ex.Message, "Could not restart the computer on which the agent runs.", webSocketConnection);
             }
         }
 
         private void RestartTcpServer(WebSocketMessage webSocketMessage)
         {
-            int port = ((ConnectionIndex)this.Connections()).A(webSocketMessage.Connection.ConnectionInfo.Id);
+            int port = ((ConnectionTableBase)this.Connections()).GetIdByGuid(webSocketMessage.Connection.ConnectionInfo.Id);
             try
             {
                 HardResetMessage resetMessage = JsonConvert.DeserializeObject<HardResetMessage>(webSocketMessage.Data);
@@ -501,7 +501,7 @@ namespace App.Data
                 if (this.paymentListener.e())
                 {
                     this.paymentListener.b(resetMessage.AllowRetry);
-                    foreach (IWebSocketConnection webSocketConnection in this.Connections().a(port))
+                    foreach (IWebSocketConnection webSocketConnection in this.Connections().FindAllById(port))
                     {
                         string data = "[" + this.paymentListener.A() + "] Restart requested without closing session. TCP server has been restarted.";
                         this.SendNotification("restartTcpServer", "TCP server has been restarted successfully.", data, webSocketConnection);
@@ -509,14 +509,14 @@ namespace App.Data
                 }
                 else
                 {
-                    foreach (IWebSocketConnection webSocketConnection in this.Connections().a(port))
+                    foreach (IWebSocketConnection webSocketConnection in this.Connections().FindAllById(port))
                         this.SendNotification("restartTcpServer", "Restart command was sent to the agent, but the terminal webSocketConnection is not logged in.", "Please log in to restart TCP server.", webSocketConnection);
                 }
             }
             catch (Exception ex)
             {
                 Log.LogException(ex, "Failed to restart TCP server.");
-                foreach (IWebSocketConnection webSocketConnection in this.Connections().a(port))
+                foreach (IWebSocketConnection webSocketConnection in this.Connections().FindAllById(port))
                     this.SendError("restartTcpServer", ex.Message, "Could not restart TCP server.", webSocketConnection);
             }
         }
@@ -565,7 +565,7 @@ namespace App.Data
                 ConfigUpdateRequest updateRequest = JsonConvert.DeserializeObject<ConfigUpdateRequest>(webSocketMessage.Data);
                 if (updateRequest == null)
                     throw new Exception("Command not valid or empty data.");
-                this.paymentListener.A(updateRequest.pN, updateRequest.pn, updateRequest.pO, updateRequest.po, updateRequest.pP, updateRequest.pp);
+                this.paymentListener.A(updateRequest.TransactionType, updateRequest.Amount, updateRequest.AllowPartialAuth, updateRequest.MerchantAccountCode, updateRequest.CustomFields, updateRequest.VaultInfo);
                 this.SendNotification("showCardImage", "Used card image has been loaded successfully.", "Used card image has been loaded successfully.", webSocketMessage.Connection);
             }
             catch (Exception ex)
@@ -586,21 +586,21 @@ namespace App.Data
                     Log.WriteErrorLog("Command not valid or empty data.");
                     response = new ConfigResponse()
                     {
-                        Qn = new CardInformation(),
-                        QO = new ConfigDetails()
+                        ProcessingData = new CardInformation(),
+                        TransactionResponseData = new ConfigDetails()
                         {
-                            Qt = 99999L,
-                            QU = "Error"
+                            ResponseCode = 99999L,
+                            ResponseDescription = "Error"
                         }
                     };
                 }
                 else
                 {
                     response = WebSocketService.ToConfigResponse(request);
-                    response.Qn = this.paymentListener.J();
-                    response.Qn.QT = WebSocketService.ExtractValue(response.QO.Qy, "Terminal_Id");
-                    response.QM = this.paymentListener.b();
-                    response.Qm = this.paymentListener.B();
+                    response.ProcessingData = this.paymentListener.J();
+                    response.ProcessingData.ApplicationCryptogram = WebSocketService.ExtractValue(response.TransactionResponseData.ReceiptTagData, "Terminal_Id");
+                    response.EntryMode = this.paymentListener.b();
+                    response.DeviceReferenceId = this.paymentListener.B();
                 }
                 response = this.paymentListener.A(response);
                 this.SendJsonMessage(response, null);
@@ -660,7 +660,7 @@ namespace App.Data
                 this.SendJsonMessage(snapshot, webSocketMessage.Connection);
                 this.paymentListener.A("AppCrash", 3);
                 this.paymentListener.A(3, 3);
-                Log.WriteErrorLog("Force transaction was executed. Amount: " + string.Format("[{0}]", snapshot.qG.Qt) + " Ticket Nb: " + snapshot.qG.QU);
+                Log.WriteErrorLog("Force transaction was executed. Amount: " + string.Format("[{0}]", snapshot.TransactionResponseData.ResponseCode) + " Ticket Nb: " + snapshot.TransactionResponseData.ResponseDescription);
                 this.SendNotification("forceRestartComputer", "Computer was restarted.", "Computer was restarted forcefully.", webSocketMessage.Connection);
             }
             catch (Exception ex)
@@ -674,7 +674,7 @@ namespace App.Data
         {
             Thread.Sleep(5000);
 
-            if (this.Connections().a(port).Count() <= 0 && this.paymentListener.e())
+            if (this.Connections().FindAllById(port).Count() <= 0 && this.paymentListener.e())
                 this.paymentListener.h();
         }
 
@@ -702,7 +702,7 @@ namespace App.Data
                                 EventType = "SendUpdateStatus",
                                 Data = result
                             };
-                            this.SendText(JsonConvert.SerializeObject(userEvent), this.Connections().B(webSocketConnection.ConnectionInfo.Id));
+                            this.SendText(JsonConvert.SerializeObject(userEvent), this.Connections().FindByGuid(webSocketConnection.ConnectionInfo.Id));
                         }
                         AgentUpdater.CleanUpInstallFolders();
                         break;
@@ -722,7 +722,7 @@ namespace App.Data
                                     EventType = "SendUpdateStatus",
                                     Data = result
                                 };
-                                this.SendText(JsonConvert.SerializeObject(userEvent), this.Connections().B(webSocketConnection.ConnectionInfo.Id));
+                                this.SendText(JsonConvert.SerializeObject(userEvent), this.Connections().FindByGuid(webSocketConnection.ConnectionInfo.Id));
                                 break;
                             }
                             break;
@@ -740,7 +740,7 @@ namespace App.Data
                                 EventType = "SendUpdateStatus",
                                 Data = result
                             };
-                            this.SendText(JsonConvert.SerializeObject(userEvent), this.Connections().B(webSocketConnection.ConnectionInfo.Id));
+                            this.SendText(JsonConvert.SerializeObject(userEvent), this.Connections().FindByGuid(webSocketConnection.ConnectionInfo.Id));
                             break;
                         }
                         break;
@@ -758,10 +758,10 @@ namespace App.Data
             this.ReportUpdateStatus(webSocketMessage.Connection);
             SessionStartupMessage startup = JsonConvert.DeserializeObject<SessionStartupMessage>(webSocketMessage.Data) ?? throw new Exception("Command not valid or empty data.");
             AgentStartupMessage message = new AgentStartupMessage();
-            if (this.Connections().C(webSocketMessage.Connection.ConnectionInfo.Id) && string.IsNullOrEmpty(this.Connections().a(webSocketMessage.Connection.ConnectionInfo.Id)) && !this.ClosedSessionIds().Contains(startup.SessionId))
+            if (this.Connections().ContainsGuid(webSocketMessage.Connection.ConnectionInfo.Id) && string.IsNullOrEmpty(this.Connections().GetName(webSocketMessage.Connection.ConnectionInfo.Id)) && !this.ClosedSessionIds().Contains(startup.SessionId))
             {
-                this.Connections().A(webSocketMessage.Connection.ConnectionInfo.Id, startup.SessionId);
-                if (this.Connections().B(webSocketMessage.Connection.ConnectionInfo.Id).ConnectionInfo.Id == webSocketMessage.Connection.ConnectionInfo.Id)
+                this.Connections().SetName(webSocketMessage.Connection.ConnectionInfo.Id, startup.SessionId);
+                if (this.Connections().FindByGuid(webSocketMessage.Connection.ConnectionInfo.Id).ConnectionInfo.Id == webSocketMessage.Connection.ConnectionInfo.Id)
                 {
                     message.Version = CoreCommon.GetAssemblyVersion();
                     RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Ingenico\\Next Gen POS Services");
@@ -778,7 +778,7 @@ namespace App.Data
             }
             else if (this.ClosedSessionIds().Contains(startup.SessionId))
             {
-                this.Connections().A(webSocketMessage.Connection.ConnectionInfo.Id, startup.SessionId);
+                this.Connections().SetName(webSocketMessage.Connection.ConnectionInfo.Id, startup.SessionId);
                 this.ClosedSessionIds().Remove(startup.SessionId);
                 this.SendJsonMessage(message, webSocketMessage.Connection);
                 this.SendNotification("startup", "Agent responded successfully.", "Agent responded successfully. Reconnection detected and no TCP server restart was initiated.", webSocketMessage.Connection);
@@ -800,51 +800,51 @@ namespace App.Data
 
         private void ShutDownAgent()
         {
-            foreach (IWebSocketConnection webSocketConnection in this.Connections().A())
+            foreach (IWebSocketConnection webSocketConnection in this.Connections().RowCount())
                 this.SendNotification("shutDownAgent", "Agen will be shutdown.", "Shutting down " + SettingsStore.GetSettings().ServiceName + ".", webSocketConnection);
-            ListenerConfig.c();
+            ListenerConfig.RestartService();
         }
 
         private void ForwardInterfaceScripts(WebSocketMessage webSocketMessage)
         {
             InterfaceScriptsMessage scriptsMessage = JsonConvert.DeserializeObject<InterfaceScriptsMessage>(webSocketMessage.Data) ?? throw new Exception("Command not valid or empty data.");
             scriptsMessage.OriginConnectionId = webSocketMessage.Connection.ConnectionInfo.Id;
-            this.ProcessHandler().SendMessageToDesktopInterface(scriptsMessage, ((ConnectionIndex)this.Connections()).A(webSocketMessage.Connection.ConnectionInfo.Id));
+            this.ProcessHandler().SendMessageToDesktopInterface(scriptsMessage, ((ConnectionTableBase)this.Connections()).GetIdByGuid(webSocketMessage.Connection.ConnectionInfo.Id));
         }
 
         private void ForwardFetchData(WebSocketMessage webSocketMessage)
         {
             FetchDataMessage fetchMessage = JsonConvert.DeserializeObject<FetchDataMessage>(webSocketMessage.Data) ?? throw new Exception("Command not valid or empty data.");
             fetchMessage.OriginConnectionId = webSocketMessage.Connection.ConnectionInfo.Id;
-            this.ProcessHandler().SendMessageToDesktopInterface(fetchMessage, ((ConnectionIndex)this.Connections()).A(webSocketMessage.Connection.ConnectionInfo.Id));
+            this.ProcessHandler().SendMessageToDesktopInterface(fetchMessage, ((ConnectionTableBase)this.Connections()).GetIdByGuid(webSocketMessage.Connection.ConnectionInfo.Id));
         }
 
         private void ForwardMinimizeWindow(WebSocketMessage webSocketMessage)
         {
             MinimizeWindowMessage minimizeMessage = JsonConvert.DeserializeObject<MinimizeWindowMessage>(webSocketMessage.Data) ?? throw new Exception("Command not valid or empty data.");
             minimizeMessage.OriginConnectionId = webSocketMessage.Connection.ConnectionInfo.Id;
-            this.ProcessHandler().SendMessageToDesktopInterface(minimizeMessage, ((ConnectionIndex)this.Connections()).A(webSocketMessage.Connection.ConnectionInfo.Id));
+            this.ProcessHandler().SendMessageToDesktopInterface(minimizeMessage, ((ConnectionTableBase)this.Connections()).GetIdByGuid(webSocketMessage.Connection.ConnectionInfo.Id));
         }
 
         private void ForwardMaximizeWindow(WebSocketMessage webSocketMessage)
         {
             MaximizeWindowMessage maximizeMessage = JsonConvert.DeserializeObject<MaximizeWindowMessage>(webSocketMessage.Data) ?? throw new Exception("Command not valid or empty data.");
             maximizeMessage.OriginConnectionId = webSocketMessage.Connection.ConnectionInfo.Id;
-            this.ProcessHandler().SendMessageToDesktopInterface(maximizeMessage, ((ConnectionIndex)this.Connections()).A(webSocketMessage.Connection.ConnectionInfo.Id));
+            this.ProcessHandler().SendMessageToDesktopInterface(maximizeMessage, ((ConnectionTableBase)this.Connections()).GetIdByGuid(webSocketMessage.Connection.ConnectionInfo.Id));
         }
 
         private void ForwardCenterWindow(WebSocketMessage webSocketMessage)
         {
             CenterWindowMessage centerMessage = JsonConvert.DeserializeObject<CenterWindowMessage>(webSocketMessage.Data) ?? throw new Exception("Command not valid or empty data.");
             centerMessage.OriginConnectionId = webSocketMessage.Connection.ConnectionInfo.Id;
-            this.ProcessHandler().SendMessageToDesktopInterface(centerMessage, ((ConnectionIndex)this.Connections()).A(webSocketMessage.Connection.ConnectionInfo.Id));
+            this.ProcessHandler().SendMessageToDesktopInterface(centerMessage, ((ConnectionTableBase)this.Connections()).GetIdByGuid(webSocketMessage.Connection.ConnectionInfo.Id));
         }
 
         private void ForwardFocusWindow(WebSocketMessage webSocketMessage)
         {
             FocusWindowMessage focusMessage = JsonConvert.DeserializeObject<FocusWindowMessage>(webSocketMessage.Data) ?? throw new Exception("Command not valid or empty data.");
             focusMessage.OriginConnectionId = webSocketMessage.Connection.ConnectionInfo.Id;
-            this.ProcessHandler().SendMessageToDesktopInterface(focusMessage, ((ConnectionIndex)this.Connections()).A(webSocketMessage.Connection.ConnectionInfo.Id));
+            this.ProcessHandler().SendMessageToDesktopInterface(focusMessage, ((ConnectionTableBase)this.Connections()).GetIdByGuid(webSocketMessage.Connection.ConnectionInfo.Id));
         }
 
         private void RejectUnknownCommand(WebSocketMessage webSocketMessage)

@@ -6,13 +6,13 @@ namespace Core.SystemInteraction.Network {
     using App.Data;
 
     /// <summary>
-    /// Wraps a W so callers see plain properties; every property reads through to the wrapped
+    /// Wraps a INetworkConnectivity so callers see plain properties; every property reads through to the wrapped
     /// object on each access, so values are live rather than captured at construction.
     /// </summary>
     public class NetworkConnection {
-        private readonly W networkConnection;
+        private readonly INetworkConnectivity networkConnection;
 
-        internal NetworkConnection(W networkConnection) {
+        internal NetworkConnection(INetworkConnectivity networkConnection) {
             this.networkConnection = networkConnection;
         }
 
@@ -29,6 +29,22 @@ namespace Core.SystemInteraction.Network {
         public bool IsConnected => networkConnection.IsConnected;
     }
 
+    /// <summary>
+    /// Wraps one network of the list; like NetworkConnection, it reads through to the wrapped
+    /// object on each access.
+    /// </summary>
+    public class Network {
+        private readonly INetworkAdapter network;
+
+        internal Network(INetworkAdapter network) {
+            this.network = network;
+        }
+
+        public string Name => network.GetName();
+
+        public NetworkConnectionCollection Connections => new NetworkConnectionCollection(network.GetNetworkConnections());
+    }
+
     public class NetworkConnectionCollection : IEnumerable<NetworkConnection>, IEnumerable {
         private readonly IEnumerable networkConnections;
 
@@ -41,9 +57,9 @@ namespace Core.SystemInteraction.Network {
         /// the same NetworkConnection instances.
         /// </summary>
         public IEnumerator<NetworkConnection> GetEnumerator() {
-            // The source is untyped, so an element that is not a W throws InvalidCastException
+            // The source is untyped, so an element that is not a INetworkConnectivity throws InvalidCastException
             // here, mid-enumeration.
-            foreach (W connection in networkConnections)
+            foreach (INetworkConnectivity connection in networkConnections)
                 yield return new NetworkConnection(connection);
         }
 
@@ -51,7 +67,7 @@ namespace Core.SystemInteraction.Network {
         /// Duplicates the generic enumerator; keep both loops in step if the wrapping changes.
         /// </summary>
         IEnumerator IEnumerable.GetEnumerator() {
-            foreach (W connection in networkConnections)
+            foreach (INetworkConnectivity connection in networkConnections)
                 yield return new NetworkConnection(connection);
         }
     }
