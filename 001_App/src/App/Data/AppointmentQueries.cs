@@ -47,10 +47,10 @@ LEFT OUTER JOIN admin.v_patients p
             // Start and end are each bound twice under separate names, so the query text can
             // reference the range in two places. Keep the names and order in step with the query
             // text.
-            parameters.Add(dataAccess.A(ResourceStrings.FX(), DbType.DateTime, dateTimeStart, 0));
-            parameters.Add(dataAccess.A(ResourceStrings.Fx(), DbType.DateTime, dateTimeEnd, 0));
-            parameters.Add(dataAccess.A(ResourceStrings.FY(), DbType.DateTime, dateTimeStart, 0));
-            parameters.Add(dataAccess.A(ResourceStrings.Fy(), DbType.DateTime, dateTimeEnd, 0));
+            parameters.Add(dataAccess.CreateParameter(ResourceStrings.FX(), DbType.DateTime, dateTimeStart, 0));
+            parameters.Add(dataAccess.CreateParameter(ResourceStrings.Fx(), DbType.DateTime, dateTimeEnd, 0));
+            parameters.Add(dataAccess.CreateParameter(ResourceStrings.FY(), DbType.DateTime, dateTimeStart, 0));
+            parameters.Add(dataAccess.CreateParameter(ResourceStrings.Fy(), DbType.DateTime, dateTimeEnd, 0));
             return sql;
         }
 
@@ -64,8 +64,8 @@ LEFT OUTER JOIN admin.v_patients p
             parameters = new List<IDbDataParameter>();
             string sql = string.Format(ResourceStrings.Fv(), string.Format(ResourceStrings.FW(), perPage, page = page - 1))
                        + ResourceStrings.FZ();
-            parameters.Add(dataAccess.A(ResourceStrings.Fz(), DbType.DateTime, dateTimeStart, 0));
-            parameters.Add(dataAccess.A(ResourceStrings.fA(), DbType.DateTime, dateTimeEnd, 0));
+            parameters.Add(dataAccess.CreateParameter(ResourceStrings.Fz(), DbType.DateTime, dateTimeStart, 0));
+            parameters.Add(dataAccess.CreateParameter(ResourceStrings.fA(), DbType.DateTime, dateTimeEnd, 0));
             return sql;
         }
 
@@ -81,10 +81,10 @@ LEFT OUTER JOIN admin.v_patients p
                        + ResourceStrings.fB();
             // .Date strips the time so the value matches DbType.Date. The same two dates are bound
             // again under separate names below.
-            parameters.Add(dataAccess.A(ResourceStrings.Fz(), DbType.Date, dateTimeStart.Date, 0));
-            parameters.Add(dataAccess.A(ResourceStrings.fA(), DbType.Date, dateTimeEnd.Date, 0));
-            parameters.Add(dataAccess.A(ResourceStrings.fb(), DbType.Date, dateTimeStart.Date, 0));
-            parameters.Add(dataAccess.A(ResourceStrings.fC(), DbType.Date, dateTimeEnd.Date, 0));
+            parameters.Add(dataAccess.CreateParameter(ResourceStrings.Fz(), DbType.Date, dateTimeStart.Date, 0));
+            parameters.Add(dataAccess.CreateParameter(ResourceStrings.fA(), DbType.Date, dateTimeEnd.Date, 0));
+            parameters.Add(dataAccess.CreateParameter(ResourceStrings.fb(), DbType.Date, dateTimeStart.Date, 0));
+            parameters.Add(dataAccess.CreateParameter(ResourceStrings.fC(), DbType.Date, dateTimeEnd.Date, 0));
             return sql;
         }
 
@@ -98,8 +98,8 @@ LEFT OUTER JOIN admin.v_patients p
             parameters = new List<IDbDataParameter>();
             string sql = string.Format(ResourceStrings.fa(), string.Format(ResourceStrings.FW(), perPage, page = page - 1))
                        + ResourceStrings.fc();
-            parameters.Add(dataAccess.A(ResourceStrings.Fz(), DbType.DateTime, dateTimeStart, 0));
-            parameters.Add(dataAccess.A(ResourceStrings.fA(), DbType.DateTime, dateTimeEnd, 0));
+            parameters.Add(dataAccess.CreateParameter(ResourceStrings.Fz(), DbType.DateTime, dateTimeStart, 0));
+            parameters.Add(dataAccess.CreateParameter(ResourceStrings.fA(), DbType.DateTime, dateTimeEnd, 0));
             return sql;
         }
 
@@ -110,8 +110,8 @@ LEFT OUTER JOIN admin.v_patients p
             out List<IDbDataParameter> parameters)
         {
             parameters = new List<IDbDataParameter>();
-            parameters.Add(dataAccess.A(ResourceStrings.fD(), DbType.Int32, perPage, 0));
-            parameters.Add(dataAccess.A(ResourceStrings.fd(), DbType.Int32, page, 0));
+            parameters.Add(dataAccess.CreateParameter(ResourceStrings.fD(), DbType.Int32, perPage, 0));
+            parameters.Add(dataAccess.CreateParameter(ResourceStrings.fd(), DbType.Int32, page, 0));
             return ResourceStrings.fE();
         }
 
@@ -123,7 +123,7 @@ LEFT OUTER JOIN admin.v_patients p
             out List<IDbDataParameter> parameters)
         {
             parameters = new List<IDbDataParameter>();
-            parameters.Add(dataAccess.A(ResourceStrings.fD(), DbType.Int32, page, 0));
+            parameters.Add(dataAccess.CreateParameter(ResourceStrings.fD(), DbType.Int32, page, 0));
             return ResourceStrings.fe();
         }
 
@@ -134,10 +134,10 @@ LEFT OUTER JOIN admin.v_patients p
             out List<IDbDataParameter> parameters)
         {
             parameters = new List<IDbDataParameter>();
-            parameters.Add(dataAccess.A(ResourceStrings.fD(), DbType.Int32, patientID, 0));
+            parameters.Add(dataAccess.CreateParameter(ResourceStrings.fD(), DbType.Int32, patientID, 0));
             // Truncation keeps the value within the declared size of 500. A null sortClause is
             // bound as null, because the ?. skips Substring.
-            parameters.Add(dataAccess.A(ResourceStrings.fF(), DbType.String,
+            parameters.Add(dataAccess.CreateParameter(ResourceStrings.fF(), DbType.String,
                 sortClause?.Substring(0, System.Math.Min(sortClause.Length, 500)), 500));
             return ResourceStrings.ff();
         }

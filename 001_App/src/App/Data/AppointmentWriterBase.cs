@@ -3,14 +3,16 @@ using System.Collections.Generic;
 namespace App.Data
 {
     /// <summary>
-    /// A caller adds appointments with AddRange, then gets their text form from Describe.
+    /// A caller adds appointments with AddRecords, then gets their text form from ToXml.
     /// </summary>
     internal interface AppointmentWriterBase
     {
-        string Title { get; set; }
+        string GetAccountId();
 
-        void AddRange(IEnumerable<IntegrationMessages.AppointmentDetails> appointments);
+        void SetAccountId(string accountId);
 
-        string Describe();
+        void AddRecords(IEnumerable<IntegrationMessages.AppointmentDetails> appointments);
+
+        string ToXml();
     }
 }

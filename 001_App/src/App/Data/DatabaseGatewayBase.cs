@@ -97,9 +97,9 @@ namespace App.Data {
          this.GetQueryLock().Wait();
          try {
             DataTable table = null;
-            using (DbConnection connection = this.GetProvider().A(this.GetConnectionName())) {
-               using (DbCommand command = this.GetProvider().A(query, connection)) {
-                  using (DbDataAdapter adapter = this.GetProvider().A(command)) {
+            using (DbConnection connection = this.GetProvider().CreateConnection(this.GetConnectionName())) {
+               using (DbCommand command = this.GetProvider().CreateCommand(query, connection)) {
+                  using (DbDataAdapter adapter = this.GetProvider().CreateAdapter(command)) {
                      try {
                         connection.Open();
                         table = new DataTable();
@@ -140,9 +140,9 @@ namespace App.Data {
          this.GetQueryLock().Wait();
          try {
             DataTable table;
-            using (DbConnection connection = this.GetProvider().A(this.GetConnectionName())) {
-               using (DbCommand command = this.GetProvider().A(query, connection)) {
-                  using (DbDataAdapter adapter = this.GetProvider().A(command)) {
+            using (DbConnection connection = this.GetProvider().CreateConnection(this.GetConnectionName())) {
+               using (DbCommand command = this.GetProvider().CreateCommand(query, connection)) {
+                  using (DbDataAdapter adapter = this.GetProvider().CreateAdapter(command)) {
                      try {
                         connection.Open();
                         // The transaction is placed on the adapter's SelectCommand, which the

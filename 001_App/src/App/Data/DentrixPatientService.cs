@@ -602,7 +602,7 @@ namespace App.Data
                                 // With ODBC, a command that runs on a connection with an open
                                 // transaction fails if its Transaction is not set.
                                 command.Transaction = connection.BeginTransaction();
-                                DbDataAdapter adapter = this.GetProvider().CreateDataAdapter(command);
+                                DbDataAdapter adapter = this.GetProvider().CreateAdapter(command);
 
                                 if (dbParams != null && dbParams.Any())
                                 {

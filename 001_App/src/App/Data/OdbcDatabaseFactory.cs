@@ -5,10 +5,10 @@ using System.Data.Odbc;
 namespace App.Data
 {
     /// <summary>
-    /// ODBC implementation of DbGateway. Each Create method returns a new ODBC object, and the
+    /// ODBC implementation of DatabaseFactory. Each Create method returns a new ODBC object, and the
     /// casts require the connection and command passed in to be ODBC objects.
     /// </summary>
-    internal class OdbcDatabaseFactory : DbGateway
+    internal class OdbcDatabaseFactory : DatabaseFactory
     {
         public DbConnection CreateConnection(string cs) => new OdbcConnection(cs);
 
@@ -18,7 +18,7 @@ namespace App.Data
             CommandText = sql
         };
 
-        public DbDataAdapter CreateDataAdapter(DbCommand command) => new OdbcDataAdapter
+        public DbDataAdapter CreateAdapter(DbCommand command) => new OdbcDataAdapter
         {
             SelectCommand = (OdbcCommand)command
         };

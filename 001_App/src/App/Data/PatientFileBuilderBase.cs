@@ -3,14 +3,14 @@ using System.Collections.Generic;
 namespace App.Data
 {
     /// <summary>
-    /// Same shape as AppointmentWriterBase, for patient details: AppendItems, then Summarize.
+    /// Same shape as AppointmentWriterBase, for patient details: AddRecords, then ToXml.
     /// </summary>
     internal interface PatientFileBuilderBase
     {
-        string Label { get; set; }
+        string AccountId { get; set; }
 
-        void AppendItems(IEnumerable<IntegrationMessages.PatientDetails> patients);
+        void AddRecords(IEnumerable<IntegrationMessages.PatientDetails> patients);
 
-        string Summarize();
+        string ToXml();
     }
 }

@@ -226,7 +226,7 @@ namespace App.Data
         {
             parameters = new List<IDbDataParameter>
             {
-                db.CreateParameter(ResourceStrings.er(), DbType.Int32, ConfirmationStatus.Confirmed),
+                db.CreateParameter(ResourceStrings.er(), DbType.Int32, ConfirmationStatus.Daily),
                 db.CreateParameter(ResourceStrings.eS(), DbType.DateTime, date),
                 db.CreateParameter(ResourceStrings.es(), DbType.String, note),
                 db.CreateParameter(ResourceStrings.eq(), DbType.Int32, appointmentId)

@@ -32,7 +32,7 @@ namespace App.Data
             return command;
         }
 
-        public DbDataAdapter CreateDataAdapter(DbCommand command)
+        public DbDataAdapter CreateAdapter(DbCommand command)
         {
             var adapter = (DbDataAdapter)Activator.CreateInstance(providerAssembly.GetType(typePrefix + ResourceStrings.Ki()));
             adapter.SelectCommand = command;

@@ -648,40 +648,40 @@ namespace App.Data
             };
             switch (appointment.Classification)
             {
-                case AppointmentClassification.eR:
+                case AppointmentClassification.Adjusted:
                     details.ApptStatus = ResourceStrings.Jm();
                     break;
-                case AppointmentClassification.eS:
+                case AppointmentClassification.Pending:
                     details.ApptStatus = ResourceStrings.JN();
                     break;
-                case AppointmentClassification.eU:
+                case AppointmentClassification.Archived:
                     details.ApptStatus = ResourceStrings.Jn();
                     break;
-                case AppointmentClassification.eT:
+                case AppointmentClassification.Disputed:
                     details.ApptStatus = ResourceStrings.JO();
                     break;
-                case AppointmentClassification.es:
+                case AppointmentClassification.Reversed:
                     details.ApptStatus = ResourceStrings.Jo();
                     break;
-                case AppointmentClassification.et:
+                case AppointmentClassification.Locked:
                     details.ApptStatus = ResourceStrings.JP();
                     break;
                 // For this classification, any of the three arrival states wins over the
                 // confirmation status.
-                case AppointmentClassification.eq:
-                    if (appointment.ArrivalStatus.GetValueOrDefault() == ArrivalStatus.eO ||
-                        appointment.ArrivalStatus.GetValueOrDefault() == ArrivalStatus.eo ||
-                        appointment.ArrivalStatus.GetValueOrDefault() == ArrivalStatus.eP)
+                case AppointmentClassification.Posted:
+                    if (appointment.ArrivalStatus.GetValueOrDefault() == ArrivalStatus.Posted ||
+                        appointment.ArrivalStatus.GetValueOrDefault() == ArrivalStatus.PostedLocked ||
+                        appointment.ArrivalStatus.GetValueOrDefault() == ArrivalStatus.Voided)
                     {
                         details.ApptStatus = ResourceStrings.Jp();
                         break;
                     }
 
-                    details.ApptStatus = appointment.ConfirmationStatus == ConfirmationStatus.eV
+                    details.ApptStatus = appointment.ConfirmationStatus == ConfirmationStatus.Daily
                         ? ResourceStrings.JQ()
                         : ResourceStrings.Jq();
                     break;
-                case AppointmentClassification.er:
+                case AppointmentClassification.Voided:
                     details.ApptStatus = ResourceStrings.JR();
                     break;
                 default:
