@@ -190,7 +190,7 @@ namespace App.Data
                     // A null parsed reply leaves the current token in place.
                     if (expResponse != null)
                     {
-                        SettingsStore.GetSettings().CognitoAccessToken = expResponse.AuthenticationResult.se;
+                        SettingsStore.GetSettings().CognitoAccessToken = expResponse.AuthenticationResult.AccessToken;
                     }
                 }
                 else

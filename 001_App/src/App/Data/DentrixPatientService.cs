@@ -271,6 +271,60 @@ namespace App.Data
             return appointments;
         }
 
+        /// <summary>
+        /// Dentrix has no patient balance export here, so there is no CSV: the result is the empty
+        /// string that reports failure.
+        /// </summary>
+        public override string GetConnectionString(string requestId)
+        {
+            Log.WriteWarningLog($"Patient balance export is not available for Dentrix. Request [{requestId}]");
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// Payments, refunds and vaulted card alerts are not written to Dentrix; each reports false.
+        /// </summary>
+        public override bool ExecuteWithOptions(string requestId, string patientId, IntegrationMessages.PaymentData payment)
+        {
+            Log.WriteWarningLog($"Posting payments is not available for Dentrix. Request [{requestId}], patient Id [{patientId}]");
+            return false;
+        }
+
+        public override bool ExecuteWithOptionsAlt(string requestId, string patientId, IntegrationMessages.RefundData refund)
+        {
+            Log.WriteWarningLog($"Posting refunds is not available for Dentrix. Request [{requestId}], patient Id [{patientId}]");
+            return false;
+        }
+
+        public override bool ExecuteNonQuery(string requestId, string patientId)
+        {
+            Log.WriteWarningLog($"Vaulted card alerts are not available for Dentrix. Request [{requestId}], patient Id [{patientId}]");
+            return false;
+        }
+
+        /// <summary>
+        /// Appointments are only searched by date in Dentrix; a lookup by ids fails with null.
+        /// </summary>
+        public override List<IntegrationMessages.AppointmentDetails> GetRecordsByIds(List<string> ids)
+        {
+            Log.WriteWarningLog("Appointment lookup by id is not available for Dentrix.");
+            return null;
+        }
+
+        /// <summary>
+        /// Dentrix tracks changes through the tables its setup query creates, so both checks rerun
+        /// that query.
+        /// </summary>
+        public override bool HasPendingChanges()
+        {
+            return this.IsConnected();
+        }
+
+        public override bool IsReady()
+        {
+            return this.IsConnected();
+        }
+
         #region Result Parse Methods
 
         /// <summary>

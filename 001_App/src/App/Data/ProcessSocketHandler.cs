@@ -178,7 +178,7 @@ namespace App.Data
                 Common.Log.Log.WriteInfoLog($"{nameof(ProcessSocketHandler)} - Received message, id: {message.Connection.ConnectionInfo.Id} command: {message.Command}, " +
                                             $"relatedProcess: {Connections.GetProcessType(message.Connection.ConnectionInfo.Id)}, socket messaging port: {((ConnectionTableBase)Connections).GetIdByGuid(message.Connection.ConnectionInfo.Id)}");
 
-                switch (Connections.a(message.Connection.ConnectionInfo.Id))
+                switch (Connections.GetProcessType(message.Connection.ConnectionInfo.Id))
                 {
                     case RelatedProcessType.DesktopInterface:
                         Task.Run(() => RouteMessage(message));

@@ -134,7 +134,7 @@ namespace App.Data
             Log.WriteInfoLog(ResourceStrings.iR());
             // Progress is reported for the request before the CSV is built, so it is sent even if
             // the build then fails.
-            GetSettings().A(requestId, ResourceStrings.ir()).Wait();
+            GetSettings().SendStatusUpdate(requestId, ResourceStrings.ir()).Wait();
             var st = BuildPatientCsv(JsonConvert.DeserializeObject<List<JsonPatient>>(json));
             if (string.IsNullOrEmpty(st))
                 throw new Exception(ResourceStrings.iS());
@@ -370,6 +370,16 @@ namespace App.Data
                 Log.LogException(ex, ResourceStrings.JE());
             }
 
+            return false;
+        }
+
+        /// <summary>
+        /// Eaglesoft has no cancellation write here; the request is logged and reported as failed.
+        /// </summary>
+        public override bool TryUpdateRecordDate(string appointmentId, string patientId, string sProviderId,
+            DateTime startTime)
+        {
+            Log.WriteWarningLog(string.Format("Cancelling appointment [{0}] is not available for Eaglesoft.", appointmentId));
             return false;
         }
 
@@ -907,7 +917,7 @@ namespace App.Data
             catch (Exception ex)
             {
                 Log.LogException(ex, ResourceStrings.jG());
-                GetSettings().A(requestId, ResourceStrings.dk()).Wait();
+                GetSettings().SendStatusUpdate(requestId, ResourceStrings.dk()).Wait();
                 return null;
             }
         }
@@ -937,7 +947,7 @@ namespace App.Data
             catch (Exception ex)
             {
                 Log.LogException(ex, ResourceStrings.jH());
-                GetSettings().A(requestId, ResourceStrings.dk()).Wait();
+                GetSettings().SendStatusUpdate(requestId, ResourceStrings.dk()).Wait();
 
                 return null;
             }
@@ -957,7 +967,7 @@ namespace App.Data
             catch (Exception ex)
             {
                 Log.LogException(ex, ResourceStrings.jh());
-                GetSettings().A(requestId, ResourceStrings.dk()).Wait();
+                GetSettings().SendStatusUpdate(requestId, ResourceStrings.dk()).Wait();
                 return null;
             }
         }
@@ -983,7 +993,7 @@ namespace App.Data
             catch (Exception ex)
             {
                 Log.LogException(ex, ResourceStrings.jI());
-                GetSettings().A(requestId, ResourceStrings.dk()).Wait();
+                GetSettings().SendStatusUpdate(requestId, ResourceStrings.dk()).Wait();
                 return null;
             }
         }
@@ -1000,7 +1010,7 @@ namespace App.Data
             catch (Exception ex)
             {
                 Log.LogException(ex, ResourceStrings.ji());
-                GetSettings().A(requestId, ResourceStrings.dk()).Wait();
+                GetSettings().SendStatusUpdate(requestId, ResourceStrings.dk()).Wait();
                 return null;
             }
         }

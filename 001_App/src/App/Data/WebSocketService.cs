@@ -38,7 +38,7 @@ namespace App.Data
             this.connectionStore = new ConnectionTable();
             this.closedSessionIds = new List<string>();
             this.paymentListener = listener;
-            this.paymentListener.A(this);
+            this.paymentListener.SetWebSocketService(this);
         }
 
         private List<string> ClosedSessionIds() => this.closedSessionIds;
@@ -363,13 +363,13 @@ namespace App.Data
         {
             try
             {
-                if (this.paymentListener.e())
+                if (this.paymentListener.IsConnected())
                 {
-                    string terminalName = this.paymentListener.A();
-                    string sellerName = this.paymentListener.a();
+                    string terminalName = this.paymentListener.GetDisplayName();
+                    string sellerName = this.paymentListener.GetConnectionString();
                     if (string.IsNullOrEmpty(terminalName) || string.IsNullOrEmpty(sellerName))
                         throw new Exception("Either the username or password provided is empty. Both are required to establish a POS session.");
-                    if (this.paymentListener.F())
+                    if (this.paymentListener.IsOnline())
                     {
                         this.SendNotification("connect", "POS session is already opened.", "[" + terminalName + "] POS session was opened.", webSocketMessage.Connection);
                         this.SendJsonMessage(new TerminalOnlineMessage()
@@ -380,7 +380,7 @@ namespace App.Data
                         }, webSocketMessage.Connection);
                         return;
                     }
-                    this.paymentListener.B(false);
+                    this.paymentListener.GoOnline(false);
                     Log.WriteInfoLog(terminalName + "Terminal/Seller name used: " + sellerName + " Logging in...");
                     this.SendNotification("connect", "POS session is already opened.", "[" + terminalName + "] POS session was opened.", webSocketMessage.Connection);
                     this.SendJsonMessage(new TerminalOnlineMessage()
@@ -391,7 +391,7 @@ namespace App.Data
                     }, webSocketMessage.Connection);
                 }
                 else
-                    Task.Run((Func<Task>)(async () => await this.paymentListener.E()));
+                    Task.Run((Func<Task>)(async () => await this.paymentListener.OpenSessionAsync()));
             }
             catch (Exception ex)
             {
@@ -405,7 +405,7 @@ namespace App.Data
             int port = ((ConnectionTableBase)this.Connections()).GetIdByGuid(webSocketMessage.Connection.ConnectionInfo.Id);
             try
             {
-                this.paymentListener.h();
+                this.paymentListener.CloseSession();
             }
             catch (Exception ex)
             {
@@ -423,16 +423,16 @@ namespace App.Data
                 AgentOnlineMessage onlineMessage = JsonConvert.DeserializeObject<AgentOnlineMessage>(webSocketMessage.Data);
                 if (onlineMessage == null)
                     throw new Exception("Command not valid or empty data.");
-                this.paymentListener.B(onlineMessage.AllowRetry);
+                this.paymentListener.GoOnline(onlineMessage.AllowRetry);
                 foreach (IWebSocketConnection webSocketConnection in this.Connections().FindAllById(port))
                 {
                     this.SendJsonMessage(new TerminalOnlineMessage()
                     {
-                        TerminalModel = this.paymentListener.A(),
-                        Connection = this.paymentListener.a(),
+                        TerminalModel = this.paymentListener.GetDisplayName(),
+                        Connection = this.paymentListener.GetConnectionString(),
                         Version = CoreCommon.GetAssemblyVersion()
                     }, webSocketConnection);
-                    string data = this.paymentListener.A() + " Message sharing has been enabled successfully on the terminal webSocketConnection.";
+                    string data = this.paymentListener.GetDisplayName() + " Message sharing has been enabled successfully on the terminal webSocketConnection.";
                     this.SendNotification("enableDebug", "Debug data was successfully enabled.", data, webSocketConnection);
                 }
             }
@@ -449,9 +449,9 @@ namespace App.Data
             int port = ((ConnectionTableBase)this.Connections()).GetIdByGuid(webSocketMessage.Connection.ConnectionInfo.Id);
             try
             {
-                this.paymentListener.H();
+                this.paymentListener.GoOffline();
                 foreach (IWebSocketConnection webSocketConnection in this.Connections().FindAllById(port))
-                    this.SendNotification("logs", "Terminal logs were sent successfully.", this.paymentListener.A() + " Logs were stored in the path set in the terminal webSocketConnection.", webSocketConnection);
+                    this.SendNotification("logs", "Terminal logs were sent successfully.", this.paymentListener.GetDisplayName() + " Logs were stored in the path set in the terminal webSocketConnection.", webSocketConnection);
             }
             catch (Exception ex)
             {
@@ -466,12 +466,12 @@ namespace App.Data
             int port = ((ConnectionTableBase)this.Connections()).GetIdByGuid(webSocketMessage.Connection.ConnectionInfo.Id);
             try
             {
-                if (this.paymentListener.e())
+                if (this.paymentListener.IsConnected())
                 {
-                    this.paymentListener.h();
+                    this.paymentListener.CloseSession();
                     foreach (IWebSocketConnection webSocketConnection in this.Connections().FindAllById(port))
                     {
-                        string data = this.paymentListener.A() + " Computer restart has been initiated.";
+                        string data = this.paymentListener.GetDisplayName() + " Computer restart has been initiated.";
                         this.SendNotification("restartComputer", "The terminal webSocketConnection has been restarted.", data, webSocketConnection);
                     }
                 }
@@ -498,12 +498,12 @@ namespace App.Data
                 if (resetMessage == null)
                     throw new Exception("Command not valid or empty data.");
                 Thread.Sleep(resetMessage.Delay);
-                if (this.paymentListener.e())
+                if (this.paymentListener.IsConnected())
                 {
-                    this.paymentListener.b(resetMessage.AllowRetry);
+                    this.paymentListener.HardReset(resetMessage.AllowRetry);
                     foreach (IWebSocketConnection webSocketConnection in this.Connections().FindAllById(port))
                     {
-                        string data = "[" + this.paymentListener.A() + "] Restart requested without closing session. TCP server has been restarted.";
+                        string data = "[" + this.paymentListener.GetDisplayName() + "] Restart requested without closing session. TCP server has been restarted.";
                         this.SendNotification("restartTcpServer", "TCP server has been restarted successfully.", data, webSocketConnection);
                     }
                 }
@@ -528,8 +528,8 @@ namespace App.Data
                 SetAmountMessage amountMessage = JsonConvert.DeserializeObject<SetAmountMessage>(webSocketMessage.Data);
                 if (amountMessage == null)
                     throw new Exception("Command not valid or empty data.");
-                this.paymentListener.A(amountMessage.Amount, true);
-                string data = this.paymentListener.A() + " Maintenance mode has been set to " + amountMessage.Amount;
+                this.paymentListener.SetAmount(amountMessage.Amount, true);
+                string data = this.paymentListener.GetDisplayName() + " Maintenance mode has been set to " + amountMessage.Amount;
                 this.SendNotification("beginMaintenance", "Maintenance mode has been set successfully.", data, webSocketMessage.Connection);
             }
             catch (Exception ex)
@@ -546,9 +546,9 @@ namespace App.Data
                 DisplayTextMessage displayMessage = JsonConvert.DeserializeObject<DisplayTextMessage>(webSocketMessage.Data);
                 if (displayMessage == null)
                     throw new Exception("Command not valid or empty data.");
-                this.paymentListener.A(displayMessage.Message, displayMessage.Seconds);
-                this.paymentListener.b(false);
-                string data = this.paymentListener.A() + " Showing data on display: " + displayMessage.Message + ", enablePOSKeysForTextDisplay: " + displayMessage.Seconds.ToString() + ".";
+                this.paymentListener.DisplayMessage(displayMessage.Message, displayMessage.Seconds);
+                this.paymentListener.HardReset(false);
+                string data = this.paymentListener.GetDisplayName() + " Showing data on display: " + displayMessage.Message + ", enablePOSKeysForTextDisplay: " + displayMessage.Seconds.ToString() + ".";
                 this.SendNotification("showText", "Data is displaying on the  terminal display.", data, webSocketMessage.Connection);
             }
             catch (Exception ex)
@@ -565,7 +565,7 @@ namespace App.Data
                 ConfigUpdateRequest updateRequest = JsonConvert.DeserializeObject<ConfigUpdateRequest>(webSocketMessage.Data);
                 if (updateRequest == null)
                     throw new Exception("Command not valid or empty data.");
-                this.paymentListener.A(updateRequest.TransactionType, updateRequest.Amount, updateRequest.AllowPartialAuth, updateRequest.MerchantAccountCode, updateRequest.CustomFields, updateRequest.VaultInfo);
+                this.paymentListener.SetAuthorizationRequest(updateRequest.TransactionType, updateRequest.Amount, updateRequest.AllowPartialAuth, updateRequest.MerchantAccountCode, updateRequest.CustomFields, updateRequest.VaultInfo);
                 this.SendNotification("showCardImage", "Used card image has been loaded successfully.", "Used card image has been loaded successfully.", webSocketMessage.Connection);
             }
             catch (Exception ex)
@@ -597,12 +597,12 @@ namespace App.Data
                 else
                 {
                     response = WebSocketService.ToConfigResponse(request);
-                    response.ProcessingData = this.paymentListener.J();
+                    response.ProcessingData = this.paymentListener.GetCardInformation();
                     response.ProcessingData.ApplicationCryptogram = WebSocketService.ExtractValue(response.TransactionResponseData.ReceiptTagData, "Terminal_Id");
-                    response.EntryMode = this.paymentListener.b();
-                    response.DeviceReferenceId = this.paymentListener.B();
+                    response.EntryMode = this.paymentListener.GetEntryMode();
+                    response.DeviceReferenceId = this.paymentListener.GetSerialNumber();
                 }
-                response = this.paymentListener.A(response);
+                response = this.paymentListener.ProcessAuthorizationResult(response);
                 this.SendJsonMessage(response, null);
                 this.SendNotification("requestSignature", "Transaction has been processed.", "Transaction was requested.", webSocketMessage.Connection);
             }
@@ -621,12 +621,12 @@ namespace App.Data
                 GetSignatureMessage request = JsonConvert.DeserializeObject<GetSignatureMessage>(webSocketMessage.Data);
                 if (request == null)
                     throw new Exception("Command not valid or empty data.");
-                this.SendNotification("engineLogs", "Getting engine logs.", this.paymentListener.A() + " Searching for logs.", webSocketMessage.Connection);
-                string str = this.paymentListener.f();
+                this.SendNotification("engineLogs", "Getting engine logs.", this.paymentListener.GetDisplayName() + " Searching for logs.", webSocketMessage.Connection);
+                string str = this.paymentListener.CaptureSignature();
                 this.SendJsonMessage(new SignatureCapturedMessage()
                 {
-                    TerminalMfrModel = this.paymentListener.A(),
-                    Connection = this.paymentListener.a(),
+                    TerminalMfrModel = this.paymentListener.GetDisplayName(),
+                    Connection = this.paymentListener.GetConnectionString(),
                     Source = request.Source,
                     Signature = str
                 }, webSocketMessage.Connection);
@@ -642,8 +642,8 @@ namespace App.Data
         {
             try
             {
-                this.paymentListener.a(false);
-                this.SendNotification("lastTransaction", "Last transaction ended successfully.", this.paymentListener.A() + " Event Queue Manager has stopped forcefully.", webSocketMessage.Connection);
+                this.paymentListener.SetSignatureRequest(false);
+                this.SendNotification("lastTransaction", "Last transaction ended successfully.", this.paymentListener.GetDisplayName() + " Event Queue Manager has stopped forcefully.", webSocketMessage.Connection);
             }
             catch (Exception ex)
             {
@@ -656,10 +656,10 @@ namespace App.Data
         {
             try
             {
-                ConfigSnapshot snapshot = this.paymentListener.G();
+                ConfigSnapshot snapshot = this.paymentListener.BuildTransactionData();
                 this.SendJsonMessage(snapshot, webSocketMessage.Connection);
-                this.paymentListener.A("AppCrash", 3);
-                this.paymentListener.A(3, 3);
+                this.paymentListener.DisplayMessage("AppCrash", 3);
+                this.paymentListener.Beep(3, 3);
                 Log.WriteErrorLog("Force transaction was executed. Amount: " + string.Format("[{0}]", snapshot.TransactionResponseData.ResponseCode) + " Ticket Nb: " + snapshot.TransactionResponseData.ResponseDescription);
                 this.SendNotification("forceRestartComputer", "Computer was restarted.", "Computer was restarted forcefully.", webSocketMessage.Connection);
             }
@@ -674,8 +674,8 @@ namespace App.Data
         {
             Thread.Sleep(5000);
 
-            if (this.Connections().FindAllById(port).Count() <= 0 && this.paymentListener.e())
-                this.paymentListener.h();
+            if (this.Connections().FindAllById(port).Count() <= 0 && this.paymentListener.IsConnected())
+                this.paymentListener.CloseSession();
         }
 
         private void ReportUpdateStatus(IWebSocketConnection webSocketConnection)
