@@ -300,18 +300,16 @@ namespace Agent
         /// </summary>
         private static string FindTerminalPort(out string deviceName)
         {
-            using (var searcher = new ManagementObjectSearcher("SELECT Name, DeviceID FROM Win32_PnPEntity WHERE Name LIKE '%(COM%'"))
+            var searcher = new ManagementObjectSearcher("SELECT Name, DeviceID FROM Win32_PnPEntity WHERE Name LIKE '%(COM%'");
+            foreach (ManagementBaseObject device in searcher.Get())
             {
-                foreach (ManagementBaseObject device in searcher.Get())
+                string deviceId = device["DeviceID"]?.ToString() ?? string.Empty;
+                string name = device["Name"]?.ToString() ?? string.Empty;
+                int portStart = name.LastIndexOf("(COM", StringComparison.Ordinal);
+                if (portStart >= 0 && TerminalDeviceIds.Any(deviceId.Contains))
                 {
-                    string deviceId = device["DeviceID"]?.ToString() ?? string.Empty;
-                    string name = device["Name"]?.ToString() ?? string.Empty;
-                    int portStart = name.LastIndexOf("(COM", StringComparison.Ordinal);
-                    if (portStart >= 0 && TerminalDeviceIds.Any(deviceId.Contains))
-                    {
-                        deviceName = name.Substring(0, portStart).Trim();
-                        return name.Substring(portStart + 1).TrimEnd(')');
-                    }
+                    deviceName = name.Substring(0, portStart).Trim();
+                    return name.Substring(portStart + 1).TrimEnd(')');
                 }
             }
             throw new Exception("No payment terminal is attached.");
