@@ -20,7 +20,13 @@ namespace Tests.Service
         [Fact]
         public async Task StartOpensBothHostsOnTheEncryptedSettings()
         {
+            // The runner may load Agent from a shadow copy; the plain file shipped in the output
+            // goes beside the assembly actually loaded.
             string settingsFile = Path.Combine(Path.GetDirectoryName(typeof(ListenerConfig).Assembly.Location), nj.ResourceStrings.Bo());
+            string shippedFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, nj.ResourceStrings.Bo());
+            if (settingsFile != shippedFile)
+                File.Copy(shippedFile, settingsFile, true);
+            Assert.False(Encryption.IsFileRhEncrypted(settingsFile));
             SettingsStore.Load();
             Assert.True(Encryption.IsFileRhEncrypted(settingsFile));
 
