@@ -6,7 +6,7 @@ namespace Core.SystemInteraction.Network {
     using App.Data;
 
     /// <summary>
-    /// Wraps a INetworkConnectivity so callers see plain properties; every property reads through to the wrapped
+    /// Wraps an INetworkConnectivity so callers see plain properties; every property reads through to the wrapped
     /// object on each access, so values are live rather than captured at construction.
     /// </summary>
     public class NetworkConnection {
@@ -57,7 +57,7 @@ namespace Core.SystemInteraction.Network {
         /// the same NetworkConnection instances.
         /// </summary>
         public IEnumerator<NetworkConnection> GetEnumerator() {
-            // The source is untyped, so an element that is not a INetworkConnectivity throws InvalidCastException
+            // The source is untyped, so an element that is not an INetworkConnectivity throws InvalidCastException
             // here, mid-enumeration.
             foreach (INetworkConnectivity connection in networkConnections)
                 yield return new NetworkConnection(connection);
