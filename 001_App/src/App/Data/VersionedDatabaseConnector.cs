@@ -134,7 +134,7 @@ namespace App.Data
             Log.WriteInfoLog(ResourceStrings.iR());
             // Progress is reported for the request before the CSV is built, so it is sent even if
             // the build then fails.
-            GetSettings().A(requestId, ResourceStrings.ir()).Wait();
+            GetSettings().SendStatusUpdate(requestId, ResourceStrings.ir()).Wait();
             var st = BuildPatientCsv(JsonConvert.DeserializeObject<List<JsonPatient>>(json));
             if (string.IsNullOrEmpty(st))
                 throw new Exception(ResourceStrings.iS());
@@ -370,6 +370,16 @@ namespace App.Data
                 Log.LogException(ex, ResourceStrings.JE());
             }
 
+            return false;
+        }
+
+        /// <summary>
+        /// Eaglesoft has no cancellation write here; the request is logged and reported as failed.
+        /// </summary>
+        public override bool TryUpdateRecordDate(string appointmentId, string patientId, string sProviderId,
+            DateTime startTime)
+        {
+            Log.WriteWarningLog(string.Format("Cancelling appointment [{0}] is not available for Eaglesoft.", appointmentId));
             return false;
         }
 
@@ -648,40 +658,40 @@ namespace App.Data
             };
             switch (appointment.Classification)
             {
-                case AppointmentClassification.eR:
+                case AppointmentClassification.Adjusted:
                     details.ApptStatus = ResourceStrings.Jm();
                     break;
-                case AppointmentClassification.eS:
+                case AppointmentClassification.Pending:
                     details.ApptStatus = ResourceStrings.JN();
                     break;
-                case AppointmentClassification.eU:
+                case AppointmentClassification.Archived:
                     details.ApptStatus = ResourceStrings.Jn();
                     break;
-                case AppointmentClassification.eT:
+                case AppointmentClassification.Disputed:
                     details.ApptStatus = ResourceStrings.JO();
                     break;
-                case AppointmentClassification.es:
+                case AppointmentClassification.Reversed:
                     details.ApptStatus = ResourceStrings.Jo();
                     break;
-                case AppointmentClassification.et:
+                case AppointmentClassification.Locked:
                     details.ApptStatus = ResourceStrings.JP();
                     break;
                 // For this classification, any of the three arrival states wins over the
                 // confirmation status.
-                case AppointmentClassification.eq:
-                    if (appointment.ArrivalStatus.GetValueOrDefault() == ArrivalStatus.eO ||
-                        appointment.ArrivalStatus.GetValueOrDefault() == ArrivalStatus.eo ||
-                        appointment.ArrivalStatus.GetValueOrDefault() == ArrivalStatus.eP)
+                case AppointmentClassification.Posted:
+                    if (appointment.ArrivalStatus.GetValueOrDefault() == ArrivalStatus.Posted ||
+                        appointment.ArrivalStatus.GetValueOrDefault() == ArrivalStatus.PostedLocked ||
+                        appointment.ArrivalStatus.GetValueOrDefault() == ArrivalStatus.Voided)
                     {
                         details.ApptStatus = ResourceStrings.Jp();
                         break;
                     }
 
-                    details.ApptStatus = appointment.ConfirmationStatus == ConfirmationStatus.eV
+                    details.ApptStatus = appointment.ConfirmationStatus == ConfirmationStatus.Daily
                         ? ResourceStrings.JQ()
                         : ResourceStrings.Jq();
                     break;
-                case AppointmentClassification.er:
+                case AppointmentClassification.Voided:
                     details.ApptStatus = ResourceStrings.JR();
                     break;
                 default:
@@ -907,7 +917,7 @@ namespace App.Data
             catch (Exception ex)
             {
                 Log.LogException(ex, ResourceStrings.jG());
-                GetSettings().A(requestId, ResourceStrings.dk()).Wait();
+                GetSettings().SendStatusUpdate(requestId, ResourceStrings.dk()).Wait();
                 return null;
             }
         }
@@ -937,7 +947,7 @@ namespace App.Data
             catch (Exception ex)
             {
                 Log.LogException(ex, ResourceStrings.jH());
-                GetSettings().A(requestId, ResourceStrings.dk()).Wait();
+                GetSettings().SendStatusUpdate(requestId, ResourceStrings.dk()).Wait();
 
                 return null;
             }
@@ -957,7 +967,7 @@ namespace App.Data
             catch (Exception ex)
             {
                 Log.LogException(ex, ResourceStrings.jh());
-                GetSettings().A(requestId, ResourceStrings.dk()).Wait();
+                GetSettings().SendStatusUpdate(requestId, ResourceStrings.dk()).Wait();
                 return null;
             }
         }
@@ -983,7 +993,7 @@ namespace App.Data
             catch (Exception ex)
             {
                 Log.LogException(ex, ResourceStrings.jI());
-                GetSettings().A(requestId, ResourceStrings.dk()).Wait();
+                GetSettings().SendStatusUpdate(requestId, ResourceStrings.dk()).Wait();
                 return null;
             }
         }
@@ -1000,7 +1010,7 @@ namespace App.Data
             catch (Exception ex)
             {
                 Log.LogException(ex, ResourceStrings.ji());
-                GetSettings().A(requestId, ResourceStrings.dk()).Wait();
+                GetSettings().SendStatusUpdate(requestId, ResourceStrings.dk()).Wait();
                 return null;
             }
         }
