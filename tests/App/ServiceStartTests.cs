@@ -10,6 +10,7 @@ using Xunit;
 
 namespace Tests.Service
 {
+    [Collection("Service")]
     public class ServiceStartTests
     {
         /// <summary>
