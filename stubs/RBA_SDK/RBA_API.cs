@@ -12,8 +12,9 @@
 //   tag MESSAGE NUMBER text  a tag (the UTF-8 bytes of text) that comes with MESSAGE
 //   wait MESSAGE             wait until the library has sent MESSAGE (after the one last waited for)
 //   event MESSAGE            raise pinpadHandler(MESSAGE) and wait for it to return
+//   sleep MILLISECONDS       let time pass (a customer takes a moment to sign or press a key)
 // A value is the rest of the line and may be empty. MESSAGE is a name or a number. The steps
-// before the first wait or event hold before Connect returns.
+// before the first wait, event or sleep hold before Connect returns.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -61,7 +62,7 @@ namespace RBA_SDK
                     var current = ++connection;
                     sent.Clear();
                     waited = 0;
-                    var first = steps.FindIndex(step => step.StartsWith("wait ") || step.StartsWith("event "));
+                    var first = steps.FindIndex(step => step.StartsWith("wait ") || step.StartsWith("event ") || step.StartsWith("sleep "));
                     foreach (var step in steps.Take(first < 0 ? steps.Count : first))
                     {
                         Apply(step);
@@ -363,6 +364,12 @@ namespace RBA_SDK
                     foreach (var step in steps)
                     {
                         var words = step.Split(' ');
+                        if (words[0] == "sleep")
+                        {
+                            Thread.Sleep(int.Parse(words[1]));
+                            continue;
+                        }
+
                         lock (gate)
                         {
                             if (connection != current)
