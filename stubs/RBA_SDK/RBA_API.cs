@@ -7,7 +7,8 @@
 //
 // Card script: one step a line; blank lines and lines starting with '#' are skipped.
 //   param PARAMETER value    the terminal reports value for PARAMETER (a name or a number)
-//   var NAME value           a terminal variable
+//   var NAME value           a terminal variable; a value "@PARAMETER" reads as the value the
+//                            library last set in PARAMETER (the amount it sent, for instance)
 //   config GROUP KEY value   a configuration entry
 //   tag MESSAGE NUMBER text  a tag (the UTF-8 bytes of text) that comes with MESSAGE
 //   wait MESSAGE             wait until the library has sent MESSAGE (after the one last waited for)
@@ -108,6 +109,11 @@ namespace RBA_SDK
                         case MESSAGE_ID.MESSAGE_PRINT_FORM:
                             string variable;
                             variables.TryGetValue(First(PARAMETER_ID.PARAM_FORM_NAME), out variable);
+                            if (variable != null && variable.StartsWith("@"))
+                            {
+                                variable = First((PARAMETER_ID)Enum.Parse(typeof(PARAMETER_ID), variable.Substring(1)));
+                            }
+
                             Set(PARAMETER_ID.PARAM_REQUEST_DATA, variable ?? string.Empty);
                             break;
                         case MESSAGE_ID.MESSAGE_PRINT_TICKET:
