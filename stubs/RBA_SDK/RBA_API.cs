@@ -7,13 +7,15 @@
 //
 // Card script: one step a line; blank lines and lines starting with '#' are skipped.
 //   param PARAMETER value    the terminal reports value for PARAMETER (a name or a number)
-//   var NAME value           a terminal variable
+//   var NAME value           a terminal variable; a value "@PARAMETER" reads as the value the
+//                            library last set in PARAMETER (the amount it sent, for instance)
 //   config GROUP KEY value   a configuration entry
 //   tag MESSAGE NUMBER text  a tag (the UTF-8 bytes of text) that comes with MESSAGE
 //   wait MESSAGE             wait until the library has sent MESSAGE (after the one last waited for)
 //   event MESSAGE            raise pinpadHandler(MESSAGE) and wait for it to return
+//   sleep MILLISECONDS       let time pass (a customer takes a moment to sign or press a key)
 // A value is the rest of the line and may be empty. MESSAGE is a name or a number. The steps
-// before the first wait or event hold before Connect returns.
+// before the first wait, event or sleep hold before Connect returns.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -61,7 +63,7 @@ namespace RBA_SDK
                     var current = ++connection;
                     sent.Clear();
                     waited = 0;
-                    var first = steps.FindIndex(step => step.StartsWith("wait ") || step.StartsWith("event "));
+                    var first = steps.FindIndex(step => step.StartsWith("wait ") || step.StartsWith("event ") || step.StartsWith("sleep "));
                     foreach (var step in steps.Take(first < 0 ? steps.Count : first))
                     {
                         Apply(step);
@@ -107,6 +109,11 @@ namespace RBA_SDK
                         case MESSAGE_ID.MESSAGE_PRINT_FORM:
                             string variable;
                             variables.TryGetValue(First(PARAMETER_ID.PARAM_FORM_NAME), out variable);
+                            if (variable != null && variable.StartsWith("@"))
+                            {
+                                variable = First((PARAMETER_ID)Enum.Parse(typeof(PARAMETER_ID), variable.Substring(1)));
+                            }
+
                             Set(PARAMETER_ID.PARAM_REQUEST_DATA, variable ?? string.Empty);
                             break;
                         case MESSAGE_ID.MESSAGE_PRINT_TICKET:
@@ -363,6 +370,12 @@ namespace RBA_SDK
                     foreach (var step in steps)
                     {
                         var words = step.Split(' ');
+                        if (words[0] == "sleep")
+                        {
+                            Thread.Sleep(int.Parse(words[1]));
+                            continue;
+                        }
+
                         lock (gate)
                         {
                             if (connection != current)
