@@ -33,7 +33,7 @@ namespace App.Data
             };
 
             var url = new Uri(SettingsStore.GetSettings().CognitoTokenApiBaseUrl + ResourceStrings.cu() + SettingsStore.GetSettings().CognitoTokenApiS3UploadEndpoint);
-            var handler = new System.Net.Http.WinHttpHandler();
+            var handler = CreateHandler();
             var client = new HttpClient(handler);
             
             var request = new HttpRequestMessage
@@ -119,7 +119,7 @@ namespace App.Data
                 }
 
                 var url = new Uri(SettingsStore.GetSettings().CognitoTokenApiBaseUrl + ResourceStrings.cu() + SettingsStore.GetSettings().CognitoTokenApiValidateEndpoint);
-                var handler = new System.Net.Http.WinHttpHandler();
+                var handler = CreateHandler();
                 var client = new HttpClient(handler);
 
                 var request = new HttpRequestMessage
@@ -171,7 +171,7 @@ namespace App.Data
                 };
 
                 var url = new Uri(SettingsStore.GetSettings().CognitoTokenApiBaseUrl + ResourceStrings.cu() + SettingsStore.GetSettings().CognitoTokenApiAuthenticateEndpoint);
-                var handler = new System.Net.Http.WinHttpHandler();
+                var handler = CreateHandler();
                 var client = new HttpClient(handler);
 
                 var request = new HttpRequestMessage
@@ -204,6 +204,15 @@ namespace App.Data
             {
                 Common.Log.Log.LogException(ex, ResourceStrings.fM());
             }
+        }
+
+        /// <summary>
+        /// The token API's GETs carry a JSON body: on Windows WinHttpHandler sends it, under Mono
+        /// (no winhttp.dll) its own HttpClientHandler does.
+        /// </summary>
+        private static HttpMessageHandler CreateHandler()
+        {
+            return Type.GetType("Mono.Runtime") != null ? new HttpClientHandler() : (HttpMessageHandler)new WinHttpHandler();
         }
 
         /// <summary>

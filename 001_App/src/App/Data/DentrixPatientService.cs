@@ -198,8 +198,8 @@ namespace App.Data
         }
 
         /// <summary>
-        /// Returns an empty string if the connection cannot be created. The connection is never
-        /// opened; Database comes from the connection string.
+        /// Returns an empty string if the connection cannot be created or opened. An ODBC
+        /// connection names its database only once open.
         /// </summary>
         public override string GetDatabaseName()
         {
@@ -207,6 +207,7 @@ namespace App.Data
             {
                 using (DbConnection connection = this.GetProvider().CreateConnection(this.GetConnectionName()))
                 {
+                    connection.Open();
                     return connection.Database;
                 }
             }
