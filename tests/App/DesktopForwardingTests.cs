@@ -67,20 +67,15 @@ namespace Tests.Service
         }
 
         /// <summary>
-        /// The service's start as ServiceStartTests takes it, on the plain settings file. The
-        /// runner may load Agent from a shadow copy, so the settings file and the win32 stand-in
-        /// that Agent.exe.config's dllmap names go beside the assembly actually loaded (the
-        /// stand-in only once: it stays mapped in the process).
+        /// The service's start as ServiceStartTests takes it, on the plain settings file beside
+        /// the Agent assembly actually loaded.
         /// </summary>
         private static ListenerConfig Start()
         {
-            string loadedFolder = Path.GetDirectoryName(typeof(ListenerConfig).Assembly.Location);
-            if (Path.GetFullPath(loadedFolder + "/") != Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "/"))
-            {
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, nj.ResourceStrings.Bo()), Path.Combine(loadedFolder, nj.ResourceStrings.Bo()), true);
-                if (!File.Exists(Path.Combine(loadedFolder, "libwin32.so")))
-                    File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libwin32.so"), Path.Combine(loadedFolder, "libwin32.so"));
-            }
+            string settingsFile = Path.Combine(Path.GetDirectoryName(typeof(ListenerConfig).Assembly.Location), nj.ResourceStrings.Bo());
+            string shippedFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, nj.ResourceStrings.Bo());
+            if (settingsFile != shippedFile)
+                File.Copy(shippedFile, settingsFile, true);
             SettingsStore.Load();
             var service = (ListenerConfig)Activator.CreateInstance(typeof(ListenerConfig), true);
             Call(service, "OnStart", new object[] { new string[0] });
