@@ -37,6 +37,7 @@ namespace Agent {
     private string _terminalScreenPackageBaseUrl;
     private string _terminalScreenPackageTargetFileName;
     private string _terminalScreenPackageLocalDirectory;
+    private string _terminalComPort;
     private string _merchantGroupId;
     private string _merchantAccountId;
     private string _merchantSftpUser;
@@ -302,6 +303,15 @@ namespace Agent {
       get => _terminalScreenPackageLocalDirectory;
       set {
         this._terminalScreenPackageLocalDirectory = value;
+        this.OnConfigChanged();
+      }
+    }
+
+    [Obfuscation(Exclude = true)]
+    internal string TerminalComPort {
+      get => _terminalComPort;
+      set {
+        this._terminalComPort = value;
         this.OnConfigChanged();
       }
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Management;
 using System.Threading;
 using System.Threading.Tasks;
 using App.Data;
@@ -17,8 +16,6 @@ namespace Agent
     /// </summary>
     internal class PaymentListener
     {
-        private static readonly string[] TerminalDeviceIds = { UsbDeviceIds.Vid0B00Pid0062, UsbDeviceIds.Vid0B00Pid0056, UsbDeviceIds.Vid0B00Pid0081, UsbDeviceIds.Vid0B00Pid0084, UsbDeviceIds.CncbDeviceId };
-
         private readonly ListenerConfig config;
         private readonly OwnerTable sessions = new OwnerTable();
         private readonly SemaphoreSlim sessionLock = new SemaphoreSlim(1, 1);
@@ -62,9 +59,10 @@ namespace Agent
                     {
                         return;
                     }
-                    string deviceName;
-                    string port = FindTerminalPort(out deviceName);
-                    PaymentSessionBase session = new TerminalSession(this, deviceName, port);
+                    // The terminal's serial port comes from the settings; the session names the
+                    // terminal from its own unit data once connected.
+                    string port = SettingsStore.GetSettings().TerminalComPort;
+                    PaymentSessionBase session = new TerminalSession(this, port, port);
                     session.Connect();
                     if (!sessions.AddEntry(session))
                     {
@@ -158,13 +156,13 @@ namespace Agent
         }
 
         /// <summary>
-        /// Relays the portal's authorization result to the terminal: a swiped (MSR) entry goes
-        /// through the MSR path, every other entry through the chip path.
+        /// Relays the portal's authorization result to the terminal: a session waiting on a swiped
+        /// (MSR) authorization goes through the MSR path, every other one through the chip path.
         /// </summary>
         public GatewayMessages.ConfigResponse ProcessAuthorizationResult(GatewayMessages.ConfigResponse response)
         {
             PaymentSessionBase session = Session();
-            return (session.EntryMode ?? string.Empty).StartsWith(CardReaderTypes.MsrType) ? session.ProcessMsrAuthorization(response) : session.ProcessChipApproval(response);
+            return session.StatusText == nj.ResourceStrings.StatusAwaitingMsrAuthorization() ? session.ProcessMsrAuthorization(response) : session.ProcessChipApproval(response);
         }
 
         /// <summary>
@@ -292,27 +290,6 @@ namespace Agent
         private PaymentSessionBase Session()
         {
             return activeSession ?? throw new Exception("No terminal session is open.");
-        }
-
-        /// <summary>
-        /// Looks the terminal up among the serial devices by its USB ids and returns its port; the
-        /// device's name without the port comes back as its display name.
-        /// </summary>
-        private static string FindTerminalPort(out string deviceName)
-        {
-            var searcher = new ManagementObjectSearcher("SELECT Name, DeviceID FROM Win32_PnPEntity WHERE Name LIKE '%(COM%'");
-            foreach (ManagementBaseObject device in searcher.Get())
-            {
-                string deviceId = device["DeviceID"]?.ToString() ?? string.Empty;
-                string name = device["Name"]?.ToString() ?? string.Empty;
-                int portStart = name.LastIndexOf("(COM", StringComparison.Ordinal);
-                if (portStart >= 0 && TerminalDeviceIds.Any(deviceId.Contains))
-                {
-                    deviceName = name.Substring(0, portStart).Trim();
-                    return name.Substring(portStart + 1).TrimEnd(')');
-                }
-            }
-            throw new Exception("No payment terminal is attached.");
         }
     }
 }
