@@ -168,8 +168,9 @@ static DWORD inode_owner(unsigned long inode)
     return owner;
 }
 
-/* Reads one /proc/net table into rows (NULL: count only); IPv6 rows count when IPv4-mapped. */
-static int read_tcp(const char *file, int ipv6, int table_class, MIB_TCPROW_OWNER_PID *rows, int at)
+/* Reads one /proc/net table into rows (NULL: count only), at most limit of them; IPv6 rows count
+ * when IPv4-mapped. */
+static int read_tcp(const char *file, int ipv6, int table_class, MIB_TCPROW_OWNER_PID *rows, int at, int limit)
 {
     FILE *in = fopen(file, "r");
     char line[512], local[40], remote[40];
@@ -191,6 +192,8 @@ static int read_tcp(const char *file, int ipv6, int table_class, MIB_TCPROW_OWNE
             local4 = local + 24;
             remote4 = strncasecmp(remote, "0000000000000000FFFF0000", 24) == 0 ? remote + 24 : "00000000";
         }
+        if (rows && at >= limit)
+            break;
         if (rows) {
             MIB_TCPROW_OWNER_PID *row = &rows[at];
             row->dwState = tcp_states[state];
@@ -210,16 +213,15 @@ DWORD GetExtendedTcpTable(void *table, DWORD *size, BOOL order, DWORD family, in
 {
     if (family != AF_INET_WIN || table_class < 3 || table_class > 5)
         return ERROR_INVALID_PARAMETER;
-    int count = read_tcp("/proc/net/tcp6", 1, table_class, NULL, read_tcp("/proc/net/tcp", 0, table_class, NULL, 0));
+    int count = read_tcp("/proc/net/tcp6", 1, table_class, NULL, read_tcp("/proc/net/tcp", 0, table_class, NULL, 0, 0), 0);
     DWORD needed = sizeof(DWORD) + count * sizeof(MIB_TCPROW_OWNER_PID);
     if (table == NULL || *size < needed) {
         *size = needed;
         return ERROR_INSUFFICIENT_BUFFER;
     }
     MIB_TCPROW_OWNER_PID *rows = (MIB_TCPROW_OWNER_PID *)((char *)table + sizeof(DWORD));
-    int filled = read_tcp("/proc/net/tcp6", 1, table_class, rows, read_tcp("/proc/net/tcp", 0, table_class, rows, 0));
     /* A connection opened between the two passes is left out rather than overrunning the buffer. */
-    *(DWORD *)table = filled < count ? filled : count;
+    *(DWORD *)table = read_tcp("/proc/net/tcp6", 1, table_class, rows, read_tcp("/proc/net/tcp", 0, table_class, rows, 0, count), count);
     return NO_ERROR;
 }
 

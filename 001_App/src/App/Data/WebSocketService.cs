@@ -468,10 +468,10 @@ namespace App.Data
             {
                 if (this.paymentListener.IsConnected())
                 {
+                    string data = this.paymentListener.GetDisplayName() + " Computer restart has been initiated.";
                     this.paymentListener.CloseSession();
                     foreach (IWebSocketConnection webSocketConnection in this.Connections().FindAllById(port))
                     {
-                        string data = this.paymentListener.GetDisplayName() + " Computer restart has been initiated.";
                         this.SendNotification("restartComputer", "The terminal webSocketConnection has been restarted.", data, webSocketConnection);
                     }
                 }
