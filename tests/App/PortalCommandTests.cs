@@ -16,10 +16,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-// The terminal stand-in reads its card script from one process-wide variable, which the terminal
-// library's tests and these set in turn: no two tests run at once.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Tests.Service
 {
     /// <summary>
@@ -276,13 +272,9 @@ namespace Tests.Service
 
             public RunningService()
             {
-                // The runner may load Agent from a shadow copy: the settings file and the session
-                // library that Agent.exe.config maps the Windows calls to go beside it.
-                foreach (string file in new[] { nj.ResourceStrings.Bo(), "libwin32.so" })
-                {
-                    if (!File.Exists(Path.Combine(AgentFolder, file)))
-                        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(AgentFolder, file));
-                }
+                // The runner may load Agent from a shadow copy: the settings file goes beside it.
+                if (!File.Exists(settingsFile))
+                    File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, nj.ResourceStrings.Bo()), settingsFile);
                 plainSettings = Encryption.IsFileRhEncrypted(settingsFile) ? null : File.ReadAllText(settingsFile);
                 SettingsStore.Load();
                 service = (ListenerConfig)Activator.CreateInstance(typeof(ListenerConfig), true);
