@@ -505,7 +505,17 @@ namespace Agent
             }
             if (e.IsAvailable)
             {
-                string networks = GetConnectedNetworksDescription();
+                string networks = string.Empty;
+                try
+                {
+                    networks = GetConnectedNetworksDescription();
+                }
+                catch (Exception ex)
+                {
+                    // This handler runs on the event's own thread, so a failure of the network list
+                    // (its COM classes exist only on Windows) is logged instead of ending the service.
+                    Log.LogException(ex, ResourceStrings.NetworkListFailed());
+                }
                 Log.WriteInfoLog(ResourceStrings.NetworkAvailable() + (!string.IsNullOrWhiteSpace(networks) ? ResourceStrings.ConnectedNetworksHeader() + Environment.NewLine + networks : string.Empty));
                 return;
             }

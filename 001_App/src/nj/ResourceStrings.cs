@@ -68,6 +68,7 @@ namespace nj
         internal static string NameSeparator() => " ";
         internal static string NetworkAddressChangeFailed() => "Handling the network address change failed.";
         internal static string NetworkAvailable() => "The network is available.";
+        internal static string NetworkListFailed() => "Reading the connected networks failed.";
         internal static string NetworkNamePrefix() => "Network '";
         internal static string NetworkNameSuffix() => "'";
         internal static string NetworkUnavailable() => "The network is unavailable.";

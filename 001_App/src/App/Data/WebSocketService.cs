@@ -233,7 +233,8 @@ namespace App.Data
                         Task.Run(() => this.RegisterStartup(webSocketMessage));
                         return;
                     case "updateAgent":
-                        Task.Run(() => this.UpdateAgent(webSocketMessage));
+                        // Run here, not on a task, so a rejected update message reaches the catch below.
+                        this.UpdateAgent(webSocketMessage);
                         return;
                     case "connect":
                         Task.Run(() => this.OpenSession(webSocketMessage));
