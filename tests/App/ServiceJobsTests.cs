@@ -29,7 +29,6 @@ namespace Tests.Service
         private readonly string folder = Path.Combine(Path.GetTempPath(), "servicejobs-" + Guid.NewGuid().ToString("N"));
         private readonly string previousFolder = Directory.GetCurrentDirectory();
         private readonly string hostsFile;
-        private readonly DateTime started = DateTime.Now.AddSeconds(-1);
         private object service;
 
         public ServiceJobsTests()
@@ -158,13 +157,14 @@ namespace Tests.Service
         public async Task NetworkChangesAreLogged()
         {
             Start();
+            int first = LogCount();
             var available = (NetworkAvailabilityEventArgs)Activator.CreateInstance(typeof(NetworkAvailabilityEventArgs), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { true }, null);
             await Task.Run(() => Call("OnNetworkAvailabilityChanged", null, available));
             var known = (List<NetworkInterface>)typeof(ListenerConfig).GetProperty("KnownNetworkInterfaces", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             string removed = known[0].Name;
             known.RemoveAt(0);
             await Task.Run(() => Call("OnNetworkAddressChanged", null, EventArgs.Empty));
-            string[] logged = Logged();
+            string[] logged = LoggedSince(first);
             Assert.Contains(logged, message => message.StartsWith(nj.ResourceStrings.NetworkAvailable()));
             Assert.Contains(logged, message => message.StartsWith(nj.ResourceStrings.InterfaceChangesHeader()) && message.Contains(removed));
         }
@@ -346,11 +346,32 @@ namespace Tests.Service
             Assert.True(condition());
         }
 
-        private string[] Logged()
+        private static EventLog ServiceLog()
         {
-            string source = AppDomain.CurrentDomain.FriendlyName;
-            using (var log = new EventLog(EventLog.LogNameFromSourceName(source, ".")))
-                return log.Entries.Cast<EventLogEntry>().Where(entry => entry.Source == source && entry.TimeGenerated >= started).Select(entry => entry.Message).ToArray();
+            return new EventLog(EventLog.LogNameFromSourceName(AppDomain.CurrentDomain.FriendlyName, "."));
+        }
+
+        private static int LogCount()
+        {
+            using (EventLog log = ServiceLog())
+                return log.Entries.Count;
+        }
+
+        /// <summary>
+        /// The messages logged from the given entry on; an entry that another thread is still
+        /// writing does not read yet and is left out.
+        /// </summary>
+        private static string[] LoggedSince(int first)
+        {
+            var messages = new List<string>();
+            using (EventLog log = ServiceLog())
+            {
+                for (int i = first; i < log.Entries.Count; i++)
+                {
+                    try { messages.Add(log.Entries[i].Message); } catch (Exception) { }
+                }
+            }
+            return messages.ToArray();
         }
     }
 }
