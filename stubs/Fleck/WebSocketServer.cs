@@ -1,10 +1,11 @@
 // Stands in for Fleck's WebSocketServer (stubs/Fleck replaces the Fleck websocket server library):
-// it listens on the location's address and port (ws:// plain, wss:// through SslStream with
+// it listens on the location's address (a host name: its first IPv4 address) and port (ws:// plain, wss:// through SslStream with
 // Certificate) and hands each client to a WebSocketConnection.
 namespace Fleck
 {
     using System;
     using System.IO;
+    using System.Linq;
     using System.Net;
     using System.Net.Security;
     using System.Net.Sockets;
@@ -21,7 +22,8 @@ namespace Fleck
         public WebSocketServer(string location)
         {
             this.location = new Uri(location);
-            address = IPAddress.Parse(this.location.Host.Trim('[', ']'));
+            address = IPAddress.TryParse(this.location.Host.Trim('[', ']'), out var parsed) ? parsed
+                : Dns.GetHostAddresses(this.location.Host).OrderBy(a => a.AddressFamily != AddressFamily.InterNetwork).First();
             ListenerSocket = new Socket(address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
         }
 
