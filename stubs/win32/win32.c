@@ -4,7 +4,8 @@
  * those libraries here. This machine has one interactive session (1, "Console", active), which
  * holds every process; the TCP owner table comes from /proc/net/tcp (and IPv4-mapped rows of
  * /proc/net/tcp6), owners found through /proc/<pid>/fd; processes start by fork/exec, a .exe
- * through mono. Tokens and environment blocks are plain values: the program runs as this user.
+ * through mono, with its folder first on LD_LIBRARY_PATH. Tokens and environment blocks are plain
+ * values: the program runs as this user.
  */
 #define _GNU_SOURCE
 #include <dirent.h>
@@ -328,6 +329,31 @@ static char **environment_from_block(const void *block, int unicode)
     return env;
 }
 
+/* The started program's folder goes first on LD_LIBRARY_PATH, as Windows searches a program's own
+ * folder first for the libraries it loads; Mono's own calls (ole32's) find their stand-ins so. The
+ * list given is freed unless it is this process's own. */
+static char **with_program_folder(char **env, const char *program)
+{
+    const char *slash = strrchr(program, '/'), *old = "";
+    int count = 0, n = 0;
+    while (env[count])
+        count++;
+    char **out = calloc(count + 2, sizeof(char *));
+    for (int i = 0; i < count; i++)
+        if (strncmp(env[i], "LD_LIBRARY_PATH=", 16) != 0)
+            out[n++] = strdup(env[i]);
+        else
+            old = env[i] + 16;
+    if (!slash || asprintf(&out[n], "LD_LIBRARY_PATH=%.*s%s%s", (int)(slash - program), program, *old ? ":" : "", old) < 0)
+        out[n] = *old ? strdup(old - 16) : NULL;
+    if (env != environ) {
+        for (char **e = env; *e; e++)
+            free(*e);
+        free(env);
+    }
+    return out;
+}
+
 static void *reap(void *pid)
 {
     waitpid((pid_t)(intptr_t)pid, NULL, 0);
@@ -358,7 +384,7 @@ BOOL CreateProcessAsUserW(HANDLE token, const WCHAR *application, WCHAR *command
     argv[n++] = program;
     for (int i = 1; i < argc; i++)
         argv[n++] = args[i];
-    char **env = environment ? environment_from_block(environment, flags & CREATE_UNICODE_ENVIRONMENT) : environ;
+    char **env = with_program_folder(environment ? environment_from_block(environment, flags & CREATE_UNICODE_ENVIRONMENT) : environ, program);
     char *cwd = directory ? to_utf8(directory, wlen(directory)) : NULL;
 
     /* The child reports a failed exec through a close-on-exec pipe, so the caller learns of it. */
