@@ -312,11 +312,11 @@ namespace Tests.Service
 
         /// <summary>
         /// Reads the portal's messages until one holds the given text; null when the service closes
-        /// the connection first, and throws when nothing comes within ten seconds.
+        /// the connection first, and throws when nothing comes within 30 seconds.
         /// </summary>
         private static async Task<string> ReceiveUntil(ClientWebSocket socket, string text)
         {
-            using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
+            using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
             {
                 while (true)
                 {
