@@ -1,6 +1,6 @@
 // Stands in for Fleck's WebSocketServer (stubs/Fleck replaces the Fleck websocket server library):
-// it listens on the location's address (a host name: its first IPv4 address) and port (ws:// plain, wss:// through SslStream with
-// Certificate) and hands each client to a WebSocketConnection.
+// it listens on the location's address (a host name: its first IPv4 address) and port (ws://
+// plain, wss:// through SslStream with Certificate) and hands each client to a WebSocketConnection.
 namespace Fleck
 {
     using System;

@@ -261,30 +261,28 @@ int GetWindowText(HWND window, WCHAR *text, int max)
     return length;
 }
 
+typedef struct { const WCHAR *title; HWND found; } title_search;
+
+/* EnumDesktopWindows' callback for FindWindow: stops at the window whose text is the title. */
+static BOOL differs_from_title(HWND window, intptr_t lParam)
+{
+    title_search *search = (title_search *) lParam;
+    WCHAR text[512];
+    int j = 0;
+    GetWindowText(window, text, 512);
+    while (search->title && text[j] && text[j] == search->title[j])
+        j++;
+    if (!search->title || (!text[j] && !search->title[j]))
+        search->found = window;
+    return !search->found;
+}
+
 /* The first top-level window, topmost first, whose name is exactly the title. */
 HWND FindWindow(void *className, const WCHAR *title)
 {
-    Window root_window, parent, *children = NULL, found = 0;
-    unsigned int count = 0;
-    if (begin() && XQueryTree(display, root(), &root_window, &parent, &children, &count)) {
-        for (unsigned int i = count; !found && i-- > 0;) {
-            char *name = window_name(children[i]);
-            WCHAR text[512];
-            if (name) {
-                int j = 0;
-                to_utf16(name, text, 512);
-                while (title && text[j] && text[j] == title[j])
-                    j++;
-                if (!title || (!text[j] && !title[j]))
-                    found = children[i];
-            }
-            free(name);
-        }
-        if (children)
-            XFree(children);
-    }
-    done();
-    return (HWND) found;
+    title_search search = { title, 0 };
+    EnumDesktopWindows(NULL, differs_from_title, (intptr_t) &search);
+    return search.found;
 }
 
 BOOL IsWindowVisible(HWND window)

@@ -208,9 +208,10 @@ namespace Tests.Service
         /// </summary>
         public bool Reaches(FormWindowState state)
         {
-            for (int i = 0; i < 50 && (FormWindowState)form.Invoke(new Func<FormWindowState>(() => form.WindowState)) != state; i++)
+            Func<FormWindowState> current = () => (FormWindowState)form.Invoke(new Func<FormWindowState>(() => form.WindowState));
+            for (int i = 0; i < 50 && current() != state; i++)
                 Thread.Sleep(100);
-            return (FormWindowState)form.Invoke(new Func<FormWindowState>(() => form.WindowState)) == state;
+            return current() == state;
         }
 
         public void Dispose()
