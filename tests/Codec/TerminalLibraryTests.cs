@@ -95,6 +95,28 @@ namespace Tests.Codec
         }
 
         [Fact]
+        public void ChipPaymentReportsItsContactlessKernelVersion()
+        {
+            Start("chip.txt");
+            terminal.Online();
+            Await("authorization requested");
+
+            // As TerminalSession.KernelVersion reads it for a chip entry; this application id
+            // matches none of the library's own patterns, so the terminal's answer is taken.
+            Assert.Equal("3.1", terminal.ContactlessKernelVersion);
+        }
+
+        [Fact]
+        public void HostsChipTagsReachTheCard()
+        {
+            // A three-byte tag (DF8129) with two bytes of value, after the authorization code.
+            terminal.SendEmvAuthApproved("DF812902ABCD");
+            terminal.RbaSdk.GetTagParam(MESSAGE_ID.MESSAGE_EMV_UPDATE_TAGS, out _);
+            Assert.Equal(0xDF8129, terminal.RbaSdk.GetTagParam(MESSAGE_ID.MESSAGE_EMV_UPDATE_TAGS, out var value));
+            Assert.Equal(new byte[] { 0xAB, 0xCD }, value);
+        }
+
+        [Fact]
         public void SwipedPaymentIsApprovedWithItsSignature()
         {
             Start("swipe.txt", "signature.txt");
@@ -108,6 +130,24 @@ namespace Tests.Codec
             Assert.NotEmpty(captured);
             Assert.Equal(signature, captured);
             Assert.Equal(StringTable.CachedText55(), terminal.RbaSdk.GetParam(PARAMETER_ID.PARAM_TICKET_LINES));
+        }
+
+        [Fact]
+        public void SignatureOfOneStraightLineIsCaptured()
+        {
+            Start("signature-line.txt");
+            terminal.Online();
+
+            // As TerminalSession.PromptForSignature asks for a signature on its own.
+            Assert.NotEmpty(terminal.PromptForSignature(true));
+        }
+
+        [Fact]
+        public void ShownTextReplacesTheTextShownBefore()
+        {
+            terminal.DisplayMessage("PLEASE WAIT");
+            terminal.DisplayMessage("THANK YOU");
+            Assert.Equal("THANK YOU", terminal.RbaSdk.GetParam(PARAMETER_ID.PARAM_TICKET_LINES));
         }
 
         [Fact]

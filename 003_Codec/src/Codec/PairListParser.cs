@@ -38,9 +38,9 @@ namespace Codec
                         break;
                 }
 
-                // The tag is dropped by the loop counter, not by key.Length. The two agree only
-                // when the loop stopped through break.
-                data = data.Substring(keyLength);
+                // The tag is dropped by key.Length, not by the loop counter, which passes the last
+                // candidate when no known key matched; a tag not in the list is read as 3 bytes.
+                data = data.Substring(key.Length);
 
                 string lengthHex = data.Substring(0, 2);
                 data = data.Substring(2);

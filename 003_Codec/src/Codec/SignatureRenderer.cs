@@ -274,11 +274,12 @@ namespace Codec
                 return new Bitmap(1, 1);
             }
             // Both dimensions are rounded up to a multiple of 16, so a width of 33 becomes 48. A
-            // span of 0 gives 0, which makes the Bitmap constructor throw.
+            // span of 0 (a dot, or a straight horizontal or vertical line) gives 16, as the
+            // Bitmap constructor needs a size above 0.
             roundedWidth = (strokes.Bounds.Width() / 16) * 16;
             height = (strokes.Bounds.Height() / 16) * 16;
-            width = roundedWidth + ((strokes.Bounds.Width() % 16) > 0 ? 16 : 0);
-            height += (strokes.Bounds.Height() % 16) > 0 ? 16 : 0;
+            width = roundedWidth + ((strokes.Bounds.Width() % 16) > 0 || roundedWidth == 0 ? 16 : 0);
+            height += (strokes.Bounds.Height() % 16) > 0 || height == 0 ? 16 : 0;
             Bitmap bitmap = new Bitmap(width, height);
             Graphics graphics = Graphics.FromImage(bitmap);
             Pen pen = new Pen(Color.Black);
@@ -305,6 +306,8 @@ namespace Codec
                 }
             }
             graphics.Save();
+            pen.Dispose();
+            graphics.Dispose();
             return bitmap;
         }
 

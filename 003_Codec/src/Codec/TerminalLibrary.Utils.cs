@@ -178,6 +178,9 @@ namespace Codec
 			{
 				return;
 			}
+			// Payment data is cleared whenever state is restored, whatever the application name,
+			// before the matching follow-up step, as OpenSession does.
+			this.terminal.ClearPaymentData();
 			string terminalApplicationName = this.terminal.TerminalApplicationName;
 			if (terminalApplicationName == StringTable.CachedText84())
 			{
@@ -187,9 +190,6 @@ namespace Codec
 			{
 				this.terminal.PrimeTerminalAmount();
 			}
-			// Payment data is cleared whenever state is restored, whatever the application name,
-			// after the matching follow-up step.
-			this.terminal.ClearPaymentData();
 		}
 
 		public IngenicoLibrary.Structures.TerminalStatus GetStatus()
@@ -347,6 +347,11 @@ namespace Codec
 			try
 			{
 				this.Sdk.SetParam(PARAMETER_ID.PARAM_PAYMENT_RESPONSE_MESSAGE, responseMessage);
+				// The ticket parameters are reset first so entries left from an earlier list or
+				// item are not sent ahead of this one.
+				this.Sdk.ResetParam(PARAMETER_ID.PARAM_TICKET_TYPE);
+				this.Sdk.ResetParam(PARAMETER_ID.PARAM_TICKET_FORMAT);
+				this.Sdk.ResetParam(PARAMETER_ID.PARAM_TICKET_LINES);
 				// AddParam appends one type, format and lines entry per request, so the terminal
 				// gets the list in the caller's order.
 				foreach (DisplayRequest ticket in tickets)

@@ -277,7 +277,7 @@ namespace IngenicoLibrary
                 }
                 else
                 {
-                    RbaSdk.GetParam(ContactlessKernelParameter);
+                    kernelVersion = RbaSdk.GetParam(ContactlessKernelParameter);
                 }
 
                 return kernelVersion;
@@ -429,6 +429,7 @@ namespace IngenicoLibrary
         public void Dispose()
         {
             RbaSdk?.Dispose();
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>
@@ -1406,8 +1407,9 @@ namespace IngenicoLibrary
             // Clears cached time zone data, so DateTime.Now follows a time zone change made while
             // the process runs.
             TimeZoneInfo.ClearCachedData();
-            var dateValue = DateTime.Now.ToString(StringTable.CachedText117());
-            var timeValue = DateTime.Now.ToString(StringTable.CachedText118());
+            var now = DateTime.Now;
+            var dateValue = now.ToString(StringTable.CachedText117());
+            var timeValue = now.ToString(StringTable.CachedText118());
             SetTerminalVariable(StringTable.CachedText119(), dateValue, true);
             SetTerminalVariable(StringTable.CachedText120(), timeValue, true);
             Log.WriteInfoLog(TerminalName + StringTable.CachedText121() + timeValue + StringTable.CachedText75() + dateValue);
