@@ -79,7 +79,9 @@ namespace Tests.Service
             Assert.Equal(new[] { Received, Failure }, Statuses(link.Run("{command:'validateAppointments',data:{appointment_ids:['7'],s3_destination:'exports'}}")));
             List<JObject> patient = link.Run("{command:'getPatientDetails',patientId:'42'}");
             Assert.Equal(new[] { Received, Success }, Statuses(patient));
-            Assert.Equal(JTokenType.Null, patient.Single(reply => reply["patientDetails"] != null)["patientDetails"].Type);
+            JObject details = patient.Single(reply => reply["patientDetails"] != null);
+            Assert.Equal("getPatientDetails", (string)details["command"]);
+            Assert.Equal(JTokenType.Null, details["patientDetails"].Type);
         }
 
         [Theory]

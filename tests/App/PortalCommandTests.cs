@@ -155,6 +155,13 @@ namespace Tests.Service
         }
 
         [Fact]
+        public void RejectedAmountIsReportedWithItsStatus()
+        {
+            Pay("App/Scripts/amount-rejected.txt");
+            Assert.Equal("amountRejected", (string)Expect("exception")["message"]);
+        }
+
+        [Fact]
         public void ChipDeclinedOfflineReportsTheCard()
         {
             Pay("App/Scripts/chip-declined.txt");

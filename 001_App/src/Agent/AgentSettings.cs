@@ -653,9 +653,8 @@ namespace Agent {
             value = value.Substring(1, value.Length - 1);
           }
 
-          // A lone '"' becomes empty after the first strip; the check then calls Last() on an
-          // empty string and throws.
-          if (value.Last() == '"') {
+          // A lone '"' becomes empty after the first strip, which has no trailing quote.
+          if (value.EndsWith("\"")) {
             value = value.Substring(0, value.Length - 1);
           }
 

@@ -252,8 +252,8 @@ namespace Agent
         }
         private static void SetUpdateStatus()
         {
-            var reg = Registry.LocalMachine.OpenSubKey($"{Desig_Log.SubKeyName}", true) ?? throw new Exception(Desig_Log.CreateSubKey);
-            reg.SetValue(Desig_Log.AgentUpdateStatusName, CoreCommon.GetAssemblyVersion());
+            using (var reg = Registry.LocalMachine.OpenSubKey($"{Desig_Log.SubKeyName}", true) ?? throw new Exception(Desig_Log.CreateSubKey))
+                reg.SetValue(Desig_Log.AgentUpdateStatusName, CoreCommon.GetAssemblyVersion());
         }
         private static void SetAgentUpdateStarted(bool started)
         {

@@ -37,7 +37,8 @@ namespace App.Data {
     #region Methods 
     /// <summary>
     /// The first connection for a workstation is always marked active, whatever isActive says,
-    /// because FindById finds no active row for it. Values go in column order: guid, connection,
+    /// because FindById finds no active row for it; a later one added as active replaces the active
+    /// row. Values go in column order: guid, connection,
     /// workstation id, active flag. The name column stays null. A guid already present breaks the
     /// primary key, is logged, and returns false.
     /// </summary>
@@ -48,6 +49,8 @@ namespace App.Data {
         RejectChanges();
 
         if (FindById(id) == default) isActive = true;
+        // An active newcomer takes over from the workstation's active row, so one stays active.
+        else if (isActive) foreach (var row in this.AsEnumerable().Where(dr => dr.Field<int>(ResourceStrings.ia()) == id)) row[ResourceStrings.KX()] = false;
 
         // Add new connections
         Rows.Add(connection.ConnectionInfo.Id, connection, id, isActive);

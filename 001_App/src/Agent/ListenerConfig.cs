@@ -29,8 +29,8 @@ namespace Agent
         private AppSettings appSettings;
         /// <summary>
         /// Each semaphore allows one holder at a time, serialising repeats of the same kind of
-        /// event; the logon and logoff paths use different semaphores and can overlap on
-        /// LockedSessionIds.
+        /// event; the logon and logoff paths use different semaphores and can overlap, so
+        /// LockedSessionIds is read and changed under its own lock.
         /// </summary>
         private readonly SemaphoreSlim sessionLogonLock = new SemaphoreSlim(1, 1);
         private readonly SemaphoreSlim sessionLogoffLock = new SemaphoreSlim(1, 1);
@@ -123,7 +123,7 @@ namespace Agent
 
         internal bool IsSessionLocked(int sessionId)
         {
-            return LockedSessionIds.Contains(sessionId);
+            lock (LockedSessionIds) return LockedSessionIds.Contains(sessionId);
         }
 
         protected override void OnStart(string[] args)
@@ -287,7 +287,7 @@ namespace Agent
                     {
                         // RemoveAll rather than Remove, because a lock followed by a logoff adds
                         // the same id twice, and both entries must go when the user comes back.
-                        LockedSessionIds.RemoveAll(sessionId => sessionId == changeDescription.SessionId);
+                        lock (LockedSessionIds) LockedSessionIds.RemoveAll(sessionId => sessionId == changeDescription.SessionId);
                         DesktopProcessController.RelaunchDesktopInterface(changeDescription.SessionId);
                     }
                     finally
@@ -302,7 +302,7 @@ namespace Agent
                     {
                         // Ids are appended without checking for duplicates; IsSessionLocked only
                         // tests membership, so repeats do not change its answer.
-                        LockedSessionIds.Add(changeDescription.SessionId);
+                        lock (LockedSessionIds) LockedSessionIds.Add(changeDescription.SessionId);
                         try
                         {
                             // On lock or logoff both socket hosts are restarted on this session's
@@ -427,12 +427,10 @@ namespace Agent
             string description = string.Empty;
             foreach (Network network in networks)
             {
-                // A network still being identified makes the whole enumeration start over,
-                // recursing until that entry is gone; anything built so far in this call is
-                // discarded.
+                // A network still being identified has no name yet, so it is left out.
                 if (network.Name.Equals(ResourceStrings.IdentifyingNetworkName()))
                 {
-                    return GetConnectedNetworksDescription();
+                    continue;
                 }
                 description = description + ResourceStrings.NetworkNamePrefix() + network.Name + ResourceStrings.NetworkNameSuffix() + Environment.NewLine + ResourceStrings.ConnectionsHeader() + Environment.NewLine;
                 foreach (NetworkConnection connection in network.Connections)

@@ -39,10 +39,10 @@ namespace Agent
         {
             m_config = config;
             m_certificateStore = certificateStore;
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls13 | SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls | SecurityProtocolType.Ssl3;
-            StartServer(uri);
-
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls13 | SecurityProtocolType.Tls12;
             m_messageQueue = new MessageQueue<WebSocketMessage>(HandleMessage);
+
+            StartServer(uri);
         }
 
         protected ListenerConfig GetContext()
@@ -65,8 +65,8 @@ namespace Agent
         public void Stop()
         {
             this.OnStop();
-            GetWebSocketServer().ListenerSocket.Close();
-            GetWebSocketServer().Dispose();
+            GetWebSocketServer()?.ListenerSocket.Close();
+            GetWebSocketServer()?.Dispose();
         }
 
         protected void StartServer(string uri)

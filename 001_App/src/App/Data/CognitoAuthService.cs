@@ -216,8 +216,8 @@ namespace App.Data
         }
 
         /// <summary>
-        /// Sends the request and reads the body as a string. On any exception it logs and returns
-        /// null instead of a response pair.
+        /// Sends the request and reads the body as a string. On any exception it logs and rethrows,
+        /// so the caller sees the failure itself.
         /// </summary>
         private static async Task<Tuple<HttpResponseMessage, string>> SendRequestAsync(HttpClient client, HttpRequestMessage request)
         {
@@ -230,7 +230,7 @@ namespace App.Data
             catch (Exception ex)
             {
                 Common.Log.Log.LogException(ex, ResourceStrings.Ku());
-                return null;
+                throw;
             }
         }
     }

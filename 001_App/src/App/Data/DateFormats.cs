@@ -9,6 +9,6 @@ namespace App.Data
     internal static class DateFormats
     {
         public const string DateFormat = "MM/dd/yyyy";
-        public const string DateTimeFormat = "MM/dd/yyyy HH:mm:sstt";
+        public const string DateTimeFormat = "MM/dd/yyyy hh:mm:sstt";
     }
 }

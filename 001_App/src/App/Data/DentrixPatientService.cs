@@ -363,8 +363,8 @@ namespace App.Data
 
         /// <summary>
         /// Builds the JSON text by hand, one object per row. It yields null when the table has no
-        /// rows. With more than one row, the result is wrapped in the surrounding text from Bt and
-        /// X. A single row gets no wrapper, only the closing text from BT.
+        /// rows. The result is wrapped in the surrounding text from Bt and X, for one row as for
+        /// several.
         /// </summary>
         protected override string ConvertDatabaseResponseToJson(DataTable tbl)
         {
@@ -422,13 +422,13 @@ namespace App.Data
                             val = val.Replace(ResourceStrings.G(), ResourceStrings.JJ());
                             recordSet = recordSet + ResourceStrings.G() + $"{key}" + ResourceStrings.Jj() + $"{val}" + ResourceStrings.JK();
                         }
-                        // The single-row case ends with BT instead of Jk, so it is closed
-                        // differently from a row inside a list.
+                        // The single-row case ends with BT instead of Jk and is wrapped in Bt and X
+                        // like the rows of a list.
                         recordSet += ResourceStrings.BT();
                         // A JSON validation check to make sure we don't get a null from a silently bad response from database.
                         JsonConvert.DeserializeObject(recordSet);
 
-                        json += recordSet;
+                        json = ResourceStrings.Bt() + recordSet + ResourceStrings.X();
                     }
                     catch (Exception ex)
                     {

@@ -1369,7 +1369,7 @@ namespace App.Data
     internal class PatientDetailsMessage : JsonMessage
     {
       [JsonProperty(PropertyName = "command")]
-      public const string CommandName = "gePatientDetails";
+      public const string CommandName = "getPatientDetails";
 
       [JsonProperty(PropertyName = "messageUuid")]
       public string MessageUuid

@@ -24,7 +24,7 @@ namespace App.Data
         };
 
         /// <summary>
-        /// Size is set only when size is negative. The default of 0 leaves the provider's default
+        /// Size is set only when size is positive. The default of 0 leaves the provider's default
         /// size in place.
         /// </summary>
         public DbParameter CreateParameter(string paramName, DbType dbType, object value, int size = 0)
@@ -35,7 +35,7 @@ namespace App.Data
                 DbType = dbType,
                 Value = value
             };
-            if (size < 0)
+            if (size > 0)
             {
                 p.Size = size;
             }

@@ -295,10 +295,7 @@ namespace App.Data
                     sendLock.Wait();
                     try
                     {
-                        Task.Run(async () =>
-                        {
-                            await socket.Send(message);
-                        });
+                        socket.Send(message).Wait();
                     }
                     finally
                     {

@@ -46,7 +46,7 @@ namespace App.Data
             parameter.ParameterName = name;
             parameter.DbType = type;
             parameter.Value = value;
-            if (size < 0)
+            if (size > 0)
             {
                 parameter.Size = size;
             }

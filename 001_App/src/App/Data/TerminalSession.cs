@@ -583,9 +583,9 @@ namespace App.Data
     {
       this.DisplayMessage(ResourceStrings.CanceledMessage(), 3);
       this.RetryCount = 0;
-      this.ResetState(ResourceStrings.StatusCanceled());
-      // The canceled status is set before HardReset, which does not touch StatusText.
+      // The canceled status is set after HardReset, which clears StatusText.
       this.HardReset(false);
+      this.ResetState(ResourceStrings.StatusCanceled());
     }
 
     private void OnMsrCardWaitingOnAmount(string field1, string field2, string field3)
@@ -598,9 +598,9 @@ namespace App.Data
 
     private void OnAmountRejected()
     {
-      this.ResetState(ResourceStrings.StatusAmountRejected());
       this.HardReset(false);
-      // The error carries the rejected-amount status, which HardReset leaves in place.
+      // The error carries the rejected-amount status, set after HardReset, which clears StatusText.
+      this.ResetState(ResourceStrings.StatusAmountRejected());
       this.Listener.ReportError(new Exception(this.StatusText), null);
     }
 

@@ -508,7 +508,7 @@ namespace App.Data
         }
 
         /// <summary>
-        /// Hand-builds a JSON array (several rows) or a single object (one row) from the table.
+        /// Hand-builds a JSON array of one object a row from the table.
         /// With zero rows it returns null, and callers test for null or empty before deserialising.
         /// Each row is test-parsed on its own, so a row that breaks JSON is logged and dropped
         /// while the other rows are kept. A failure outside the row handling returns null.
@@ -605,13 +605,12 @@ namespace App.Data
                             jsonRow = jsonRow + ResourceStrings.G() + columnName + ResourceStrings.Jj() + value + ResourceStrings.JK();
                         }
 
-                        // A single row ends with BT() instead of Jk(), so one result is not
-                        // wrapped like a multi-row result. Callers deserialise both shapes into
-                        // lists.
+                        // A single row ends with BT() instead of Jk() and is wrapped in Bt() and
+                        // X() like a multi-row result, because callers deserialise into lists.
                         jsonRow += ResourceStrings.BT();
 
                         JsonConvert.DeserializeObject(jsonRow);
-                        json += jsonRow;
+                        json = ResourceStrings.Bt() + jsonRow + ResourceStrings.X();
                     }
                     catch (Exception ex)
                     {
@@ -702,7 +701,7 @@ namespace App.Data
             details.WasDeleted = appointment.WasDeleted;
             if (DateTime.TryParse(appointment.StartTime, out var start))
             {
-                DateTime.SpecifyKind(start, DateTimeKind.Local);
+                start = DateTime.SpecifyKind(start, DateTimeKind.Local);
                 details.StartDateTime = start.ToString(ResourceStrings.Jr());
                 // Duration is only set for events that are not all-day and have a parseable end.
                 // Otherwise it is left unset.

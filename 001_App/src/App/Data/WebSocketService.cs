@@ -108,7 +108,7 @@ namespace App.Data
                         this.sendLock.Wait();
                         try
                         {
-                            Task.Run(async () => await current.Send(message));
+                            current.Send(message).Wait();
                         }
                         finally
                         {
@@ -182,7 +182,7 @@ namespace App.Data
             Log.WriteInfoLog("WebSocketServer_OnClose (Guid): " + webSocketConnection.ConnectionInfo.Id.ToString());
             int port = ((ConnectionTableBase)this.Connections()).GetIdByGuid(webSocketConnection.ConnectionInfo.Id);
             string str = this.Connections().GetName(webSocketConnection.ConnectionInfo.Id);
-            this.ClosedSessionIds().Add(str);
+            lock (this.ClosedSessionIds()) this.ClosedSessionIds().Add(str);
             this.Connections().GetIdByGuid(webSocketConnection.ConnectionInfo.Id);
             webSocketConnection.Close();
             if (this.Connections().FindById(port) != null)
@@ -193,7 +193,7 @@ namespace App.Data
         protected override void OnConnectionOpened(IWebSocketConnection webSocketConnection)
         {
             int port = ClientIdResolver.A(webSocketConnection.ConnectionInfo.ClientPort);
-            if (this.GetContext().LockedSessionIds.Contains(port))
+            if (this.GetContext().IsSessionLocked(port))
             {
                 Log.WriteInfoLog(string.Format("Request has arrived before firewall rules have been executed. Client port {0} rejected.", port));
                 webSocketConnection.Close();
@@ -708,7 +708,7 @@ namespace App.Data
                         AgentUpdater.CleanUpInstallFolders();
                         break;
                     case "completed":
-                        if (previousAgentVersion == CoreCommon.GetAssemblyVersion())
+                        if (previousAgentVersion != CoreCommon.GetAssemblyVersion())
                         {
                             result = new OperationResult()
                             {
@@ -765,8 +765,8 @@ namespace App.Data
                 if (this.Connections().FindByGuid(webSocketMessage.Connection.ConnectionInfo.Id).ConnectionInfo.Id == webSocketMessage.Connection.ConnectionInfo.Id)
                 {
                     message.Version = CoreCommon.GetAssemblyVersion();
-                    RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Ingenico\\Next Gen POS Services");
-                    message.AgentIdentifier = registryKey?.GetValue("UniqueId")?.ToString();
+                    using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Ingenico\\Next Gen POS Services"))
+                        message.AgentIdentifier = registryKey?.GetValue("UniqueId")?.ToString();
                     this.SendJsonMessage(message, webSocketMessage.Connection);
                     string data = "POS app request successfully received and processed. Agent version is " + message.Version + " and Agent Unique ID is " + message.AgentIdentifier;
                     this.SendNotification("startup", "Agent responded successfully.", data, webSocketMessage.Connection);
@@ -780,7 +780,7 @@ namespace App.Data
             else if (this.ClosedSessionIds().Contains(startup.SessionId))
             {
                 this.Connections().SetName(webSocketMessage.Connection.ConnectionInfo.Id, startup.SessionId);
-                this.ClosedSessionIds().Remove(startup.SessionId);
+                lock (this.ClosedSessionIds()) this.ClosedSessionIds().Remove(startup.SessionId);
                 this.SendJsonMessage(message, webSocketMessage.Connection);
                 this.SendNotification("startup", "Agent responded successfully.", "Agent responded successfully. Reconnection detected and no TCP server restart was initiated.", webSocketMessage.Connection);
             }
